@@ -1,0 +1,10 @@
+using Nancy;
+using Nancy.Security;
+
+public class SecureNancyModule : NancyModule
+{
+    public SecureNancyModule()
+    {
+        this.RequiresAuthentication();
+    }
+}

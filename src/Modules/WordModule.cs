@@ -1,0 +1,86 @@
+using Correio.Api.DataServices.Services;
+using Correio.Api.Models;
+using Nancy;
+using Nancy.Responses;
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+
+namespace Correio.Api.Modules
+{
+    public class WordModule : SecureNancyModule
+    {
+
+        const string rootPath = "api/word";
+
+        public WordModule()
+        {
+            Get["api/word/getModelo"] = x => this.GetModelo();
+            Post["api/word/saveModelo"] = x => this.SaveModelo();
+        }
+
+        private Response GetModelo()
+        {
+            MemoryStream ms;
+            byte[] fileBytes = WordService.GetModelo();
+            if (fileBytes != null)
+            {
+                ms = new MemoryStream(fileBytes);
+            }
+            else
+            {
+                ms = new MemoryStream();
+            }
+
+            return new StreamResponse(() => ms, "application/octet-stream").AsAttachment("modelo");      
+        }
+
+
+        private bool SaveModelo()
+        {
+            WordService.SaveModelo(CatchFile(this.Request).Conteudo);
+            return true;
+        }
+
+        //metodo para receber o ficheiro
+        private static MyFile CatchFile(Request req)
+        {
+            Regex r = new Regex("^multipart/form-data;\\s*boundary=(.*)$", RegexOptions.IgnoreCase);
+
+            Stream bodyParameter = null;
+            string fileName = "";
+            if (r.IsMatch(req.Headers.ContentType))
+            {
+                var boundary = r.Match(req.Headers.ContentType).Groups[1].Value;
+                var formData = new HttpMultipart(req.Body, boundary);
+                var httpFiles = formData.GetBoundaries();
+                if (0 == httpFiles.Count())
+                    return null;
+
+                var httpFile = httpFiles.First(b => b.Name.Equals("file"));
+                bodyParameter = httpFile.Value;
+                fileName = httpFile.Filename;
+            }
+
+            return new MyFile
+            {
+                Nome = fileName,
+                Conteudo = ReadFully(bodyParameter)
+            };
+        }
+
+        private static byte[] ReadFully(Stream input)
+        {
+            using (var ms = new MemoryStream())
+            {
+                input.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+
+
+
+    }
+}
