@@ -1,0 +1,1 @@
+<%@ Application Inherits="Correio.Api.Global" Language="C#" %>
