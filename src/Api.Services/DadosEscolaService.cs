@@ -6,7 +6,6 @@ using ServiceStack.Text;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ServiceStack.Logging;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using DadosEscola = Correio.Api.Models.DadosEscola;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ServiceStack.Logging;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Correio.Api.DataServices.Services;

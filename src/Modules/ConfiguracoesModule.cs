@@ -1,5 +1,4 @@
 using Nancy;
-using MilaLia.Core;
 using System.Web;
 using Correio.Api.DataServices.Services;
 using Nancy.ModelBinding;

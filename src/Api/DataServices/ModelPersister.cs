@@ -1,6 +1,7 @@
 using System;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
+using ServiceStack;
 using Correio.ApiDal;
 using System.Data;
 

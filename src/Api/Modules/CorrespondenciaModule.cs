@@ -11,6 +11,8 @@ using Nancy.Responses;
 using Correio.Api.DataServices.Services;
 using Correio.Api.Models;
 using Correio.ApiDal;
+using Correspondencia = Correio.Api.Models.Correspondencia;
+using Oficios = Correio.ApiDal.Oficios;
 
 namespace Correio.Api.Modules
 {

@@ -3,10 +3,10 @@ using Correio.Api.DataServices.Migrations.Updates;
 using Correio.Api.Models;
 using Correio.ApiDal;
 using InovarMais.Core;
-using InovarMais.Core.Extensions.General;
 using InovarMais.Core.Shared;
 using ServiceStack.DataAnnotations;
 using ServiceStack.OrmLite;
+using Oficios = Correio.ApiDal.Oficios;
 
 namespace Correio.Api.DataServices.Migrations
 {

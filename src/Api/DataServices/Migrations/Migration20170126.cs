@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Correio.Api.Models;
 using Correio.ApiDal;
-using InovarMais.Core.Extensions.General;
 using InovarMais.Core.Shared;
 using ServiceStack.OrmLite;
 

@@ -148,7 +148,7 @@ namespace Correio.Api.DataServices.Services
 
         private static void GuardaLogResponsavelCriado(Responsavel obj_tmp, string ip, string user)
         {
-            var LogObj = new ResponsavelCriado() { Nome = obj_tmp.Nome, Observacao = obj_tmp.Observacao, IDentidade = obj_tmp.IDentidade != null ? obj_tmp.IDentidade.ID : 0 };
+            var LogObj = new ResponsavelCriado() { Nome = obj_tmp.Nome, Observacao = obj_tmp.Observacao, IDentidade = obj_tmp.IDentidade != null ? EntidadesService.GetEntidade(obj_tmp.IDentidade.ID) : null };
             LogService.AddLog(ip, user, JsonSerializer.SerializeToString(LogObj), LogObj.GetType().FullName);
         }
 
@@ -160,7 +160,7 @@ namespace Correio.Api.DataServices.Services
 
         private static void GuardaLogResponsavelApagado(Responsavel obj_tmp, string ip, string user)
         {
-            var LogObj = new ResponsavelApagado() { Nome = obj_tmp.Nome, Observacao = obj_tmp.Observacao, IDentidade = obj_tmp.IDentidade != null ? obj_tmp.IDentidade.ID : 0 };
+            var LogObj = new ResponsavelApagado() { Nome = obj_tmp.Nome, Observacao = obj_tmp.Observacao, IDentidade = obj_tmp.IDentidade };
             LogService.AddLog(ip, user, JsonSerializer.SerializeToString(LogObj), LogObj.GetType().FullName);
         }
 

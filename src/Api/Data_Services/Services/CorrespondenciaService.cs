@@ -13,6 +13,10 @@ using Correspondencia = Correio.Api.Models.Correspondencia;
 using CorrespondenciaDB = Correio.ApiDal.Correspondencia;
 using FicheiroDB = Correio.ApiDal.Ficheiro;
 using Oficios = Correio.Api.Models.Oficios;
+using Classificacao = Correio.Api.Models.Classificacao;
+using Tipo = Correio.Api.Models.Tipo;
+using Entidade = Correio.Api.Models.Entidade;
+using Responsavel = Correio.Api.Models.Responsavel;
 
 namespace Correio.Api.DataServices.Services
 {

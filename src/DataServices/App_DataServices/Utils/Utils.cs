@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
+using static ServiceStack.StringExtensions;
 using System.Collections;
 using System.IO;
 using ManageExcel;

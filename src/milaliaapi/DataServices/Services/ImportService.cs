@@ -276,7 +276,7 @@ namespace Correio.Api.DataServices.Services
 
                             GuardaLogImportacaoRegistos(Corresp, ip, user);
 
-                            CorrespondenciaService.AddCorrespondencia(Corresp);
+                            CorrespondenciaService.AddCorrespondenciaImportacao(Corresp);
 
                             CorrespondenciaExistentes.Add(Corresp);
                             mensagem += "linha " + (i + 1) + ": Registo com nº/ano:" + row[1] + "/" + row[12]  + " criado com sucesso!\r\n";

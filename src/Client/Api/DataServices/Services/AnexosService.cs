@@ -3,6 +3,7 @@ using Correio.Api.Models.Logs_Models;
 using Correio.ApiDal;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
+using ServiceStack;
 using System;
 using System.IO;
 using System.Linq;

@@ -3,6 +3,7 @@ using Correio.Api.Models.Logs_Models;
 using Correio.ApiDal;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
+using ServiceStack;
 using System.Collections.Generic;
 using System.Linq;
 using Classificacao_DbModel = Correio.ApiDal.Classificacao;

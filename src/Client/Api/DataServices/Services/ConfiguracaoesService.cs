@@ -1,6 +1,7 @@
 using Correio.Api.Models;
 using Correio.Api.Models.Logs_Models;
 using ServiceStack.Text;
+using ServiceStack;
 
 namespace Correio.Api.DataServices.Services
 {
