@@ -1,0 +1,8 @@
+DROP FUNCTION IF EXISTS dbo.fn_RGPD_Anonimiza
+GO
+CREATE FUNCTION dbo.fn_RGPD_Anonimiza(@valor NVARCHAR(MAX), @novo NVARCHAR(MAX))
+RETURNS NVARCHAR(MAX)
+AS
+BEGIN
+    RETURN CASE WHEN @valor IS NULL OR @valor = N'' THEN @valor ELSE @novo END
+END
