@@ -1,0 +1,142 @@
+// Replacement for Nancy.Hosting.Aspnet (the ASP.NET handler that runs the Nancy application), written for this project.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using System.Web.Compilation;
+using Nancy.Json;
+using Nancy.Responses;
+using Nancy.Responses.Negotiation;
+using ServiceStack.Text;
+
+namespace Nancy.Hosting.Aspnet
+{
+    public class NancyHttpRequestHandler : IHttpHandler
+    {
+        private static readonly object sync = new object();
+        private static volatile DefaultNancyBootstrapper bootstrapper;
+        private static Type[] modules;
+
+        public bool IsReusable => true;
+
+        public void ProcessRequest(HttpContext httpContext)
+        {
+            if (bootstrapper == null)
+                lock (sync)
+                    if (bootstrapper == null) Initialise();
+
+            var context = new NancyContext { Request = new Request(httpContext.Request) };
+            Response response;
+            byte[] body;
+            try
+            {
+                response = Handle(context);
+                body = Render(response);
+            }
+            catch (Exception e)
+            {
+                while ((e is TargetInvocationException || e is AggregateException) && e.InnerException != null) e = e.InnerException;
+                response = bootstrapper.Pipelines.OnError.Invoke(context, e) ?? new Response { StatusCode = HttpStatusCode.InternalServerError };
+                body = Render(response);
+            }
+
+            var output = httpContext.Response;
+            output.StatusCode = (int)response.StatusCode;
+            output.ContentType = response.ContentType;
+            foreach (var header in response.Headers) output.AppendHeader(header.Key, header.Value);
+            output.OutputStream.Write(body, 0, body.Length);
+        }
+
+        // Once: the application's bootstrapper (CustomBootstrapper) runs its configuration and start-up; the modules are found.
+        private static void Initialise()
+        {
+            try { BuildManager.GetReferencedAssemblies(); } catch (Exception) { }
+            var types = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a =>
+            {
+                try { return a.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+            }).Where(t => t.IsClass && !t.IsAbstract).ToArray();
+
+            var type = types.FirstOrDefault(t => t.IsSubclassOf(typeof(DefaultNancyBootstrapper))) ?? typeof(DefaultNancyBootstrapper);
+            var instance = (DefaultNancyBootstrapper)Activator.CreateInstance(type);
+            instance.Initialise();
+            modules = types.Where(t => t.IsSubclassOf(typeof(NancyModule))).ToArray();
+            bootstrapper = instance;
+        }
+
+        private static Response Handle(NancyContext context)
+        {
+            var rootPath = new DefaultRootPathProvider().GetRootPath();
+            context.Response = bootstrapper.Conventions.StaticContentsConventions.Select(c => c(context, rootPath)).FirstOrDefault(r => r != null)
+                ?? bootstrapper.Pipelines.BeforeRequest.Invoke(context)
+                ?? InvokeRoute(context);
+            bootstrapper.Pipelines.AfterRequest.Invoke(context);
+            return context.Response;
+        }
+
+        // The route with most literal segments that fits the path (the first one on a tie), in a new module.
+        private static Response InvokeRoute(NancyContext context)
+        {
+            var path = context.Request.RawPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+            NancyModule module = null;
+            Route route = null;
+            DynamicDictionary parameters = null;
+            var best = -1;
+            foreach (var type in modules)
+            {
+                var candidate = CreateModule(type);
+                foreach (var r in candidate.Routes)
+                {
+                    var args = new DynamicDictionary();
+                    var score = r.Match(context.Request.Method, path, args);
+                    if (score <= best) continue;
+                    best = score;
+                    module = candidate;
+                    route = r;
+                    parameters = args;
+                }
+            }
+            if (module == null) return new Response { StatusCode = HttpStatusCode.NotFound };
+
+            module.Context = context;
+            context.Parameters = parameters;
+            return module.Before.Invoke(context) ?? ToResponse(route.Action(parameters));
+        }
+
+        private static NancyModule CreateModule(Type type)
+        {
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            return (NancyModule)constructor.Invoke(constructor.GetParameters()
+                .Select(p => p.ParameterType == typeof(IRootPathProvider) ? new DefaultRootPathProvider() : null).ToArray());
+        }
+
+        private static Response ToResponse(object result)
+        {
+            switch (result)
+            {
+                case Response response: return response;
+                case Negotiator negotiator: return Json(negotiator.Model, negotiator.StatusCode);
+                case string text: return new TextResponse(text);
+                case HttpStatusCode statusCode: return new Response { StatusCode = statusCode };
+                default: return Json(result, HttpStatusCode.OK);
+            }
+        }
+
+        private static Response Json(object model, HttpStatusCode statusCode)
+        {
+            if (model == null) return new Response { StatusCode = statusCode };
+            var json = JsonSerializer.SerializeToString(model, model.GetType());
+            if (json.Length > JsonSettings.MaxJsonLength)
+                throw new InvalidOperationException("The length of the JSON string exceeds the value set on JsonSettings.MaxJsonLength.");
+            return new TextResponse(json, "application/json") { StatusCode = statusCode };
+        }
+
+        private static byte[] Render(Response response)
+        {
+            var stream = new MemoryStream();
+            response.Contents(stream);
+            return stream.ToArray();
+        }
+    }
+}
