@@ -42,10 +42,11 @@ namespace Nancy.Hosting.Aspnet
             }
 
             var output = httpContext.Response;
+            output.SuppressFormsAuthenticationRedirect = true;
             output.StatusCode = (int)response.StatusCode;
             output.ContentType = response.ContentType;
             foreach (var header in response.Headers) output.AppendHeader(header.Key, header.Value);
-            output.OutputStream.Write(body, 0, body.Length);
+            if (body.Length > 0) output.OutputStream.Write(body, 0, body.Length);
         }
 
         // Once: the application's bootstrapper (CustomBootstrapper) runs its configuration and start-up; the modules are found.
