@@ -9,6 +9,7 @@ using System.Web;
 using Correio.Api.DataServices;
 
 using Nancy;
+using HttpStatusCode = Nancy.HttpStatusCode;
 using Nancy.Bootstrapper;
 using Nancy.Authentication.Stateless;
 using Nancy.Conventions;
