@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
 # Starts Correio: ./start.sh [port] [web root]   (defaults: 8080, src/)
+# A web root other than src/ gets the build and keeps its own Web.config once copied.
 # Builds when needed, prepares App_Data, runs fastcgi-mono-server4 behind nginx on 127.0.0.1.
 set -euo pipefail
 top="$(cd "$(dirname "$0")" && pwd)"
@@ -13,7 +14,8 @@ if [ ! -f "$top/src/bin/Correio.Api.dll" ] || [ -n "$(find "$top/src" "$top/stub
 fi
 if [ "$webroot" != "$top/src" ]; then
     mkdir -p "$webroot"
-    cp -r "$top/src/bin" "$top/src/Web.config" "$top/src/Global.asax" "$top/src/Manual" "$webroot/"
+    cp -r "$top/src/bin" "$top/src/Global.asax" "$top/src/Manual" "$webroot/"
+    [ -f "$webroot/Web.config" ] || cp "$top/src/Web.config" "$webroot/"
 fi
 mkdir -p "$webroot/App_Data" "$scratch"
 [ -f "$webroot/App_Data/Acesso.db" ] || sqlite3 "$webroot/App_Data/Acesso.db" < "$top/stubs/SqlServer/acesso.sql"
