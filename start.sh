@@ -5,6 +5,7 @@
 set -euo pipefail
 top="$(cd "$(dirname "$0")" && pwd)"
 port="${1:-8080}"
+mkdir -p "${2:-$top/src}"
 webroot="$(cd "${2:-$top/src}" && pwd)"
 fcgi=$((port + 10000))
 scratch="$top/.scratch/$port"
@@ -13,7 +14,6 @@ if [ ! -f "$top/src/bin/Correio.Api.dll" ] || [ -n "$(find "$top/src" "$top/stub
     dotnet build "$top/src/Correio.Api.csproj" -nologo -v q
 fi
 if [ "$webroot" != "$top/src" ]; then
-    mkdir -p "$webroot"
     cp -r "$top/src/bin" "$top/src/Global.asax" "$top/src/Manual" "$webroot/"
     [ -f "$webroot/Web.config" ] || cp "$top/src/Web.config" "$webroot/"
 fi
