@@ -124,6 +124,21 @@ public class CorrespondenciaTests
     }
 
     [Fact]
+    public void AlterarNomeRenomeiaOOficioGerado()
+    {
+        int id = (int)p.CriaCorrespondencia(Correspondencia("Saida", NovoAno(), Nome("O"), p.Bases()))["ID"];
+        p.Texto("POST", $"{C}anexar/{id}/OficioGeradoAuto.docx/{IpUser}", Ficheiro(new byte[] { 1, 2 }, "OficioGeradoAuto.docx"));
+        var antes = FicheirosDaRaiz();
+        string nome = Nome("Oficio") + ".docx", guid = Guid.NewGuid().ToString("N");
+        File.WriteAllText(Path.Combine(p.WebRoot, nome), "novo");
+        p.J("POST", "api/anexos", new { CorrespondenciaID = id, Guid = guid, OriginalName = nome, CaminhoAbsoluto = nome });
+        Assert.Equal(nome, (string)p.Get(C + "CorrespondenciaPeloID/" + id)["Ficheiros"].Single()["OriginalName"]);
+        var movido = FicheirosDaRaiz().Except(antes).Single();
+        Assert.Contains(guid, movido);
+        Assert.Equal("novo", File.ReadAllText(movido));
+    }
+
+    [Fact]
     public void AnexoZeroEOManualEmPdf()
     {
         var pdf = p.Bytes("api/anexos/0", out var r);
