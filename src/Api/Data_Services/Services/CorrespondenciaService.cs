@@ -557,7 +557,7 @@ namespace Correio.Api.DataServices.Services
             using (var db = DataConfig.dbFactory.OpenDbConnection())
             {
                 var count = db.Count<CorrespondenciaDB>(q => (q.RespostaDataSaida == corresp.AnoCivil.ToString() &&
-                                                              ((q.TipoCorrespondencia == "Saida" && q.RespostaNumeroSaida == corresp.Numero) || (q.TipoCorrespondencia == "Entrada" && q.Resposta == corresp.Numero))));
+                                                              ((q.TipoCorrespondencia == "Entrada" && q.RespostaNumeroSaida == corresp.Numero) || (q.TipoCorrespondencia == "Saida" && q.Resposta == corresp.Numero))));
                 return count == 0;
             }
         }
