@@ -31,11 +31,6 @@ namespace InovarMais.Core
             return X(GetConnectionString(bd), sql, parametros);
         }
 
-        public static int I(BdItem bd, string sql, params IDbDataParameter[] parametros)
-        {
-            return I(GetConnectionString(bd), sql, parametros);
-        }
-
         public static DataTable Q(string connectionString, string sql, params IDbDataParameter[] parametros)
         {
             return Executa(connectionString, sql, parametros, cmd =>
