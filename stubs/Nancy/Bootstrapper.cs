@@ -50,14 +50,12 @@ namespace Nancy.Bootstrapper
     public interface IPipelines
     {
         BeforePipeline BeforeRequest { get; set; }
-        AfterPipeline AfterRequest { get; set; }
         ErrorPipeline OnError { get; set; }
     }
 
     public class Pipelines : IPipelines
     {
         public BeforePipeline BeforeRequest { get; set; } = new BeforePipeline();
-        public AfterPipeline AfterRequest { get; set; } = new AfterPipeline();
         public ErrorPipeline OnError { get; set; } = new ErrorPipeline();
     }
 
@@ -81,19 +79,6 @@ namespace Nancy.Bootstrapper
             }
             return null;
         }
-    }
-
-    public class AfterPipeline
-    {
-        private readonly List<Action<NancyContext>> items = new List<Action<NancyContext>>();
-
-        public static AfterPipeline operator +(AfterPipeline pipeline, Action<NancyContext> item)
-        {
-            pipeline.items.Add(item);
-            return pipeline;
-        }
-
-        internal void Invoke(NancyContext context) => items.ForEach(i => i(context));
     }
 
     public class ErrorPipeline
@@ -130,13 +115,13 @@ namespace Nancy.Conventions
     public static class StaticContentConventionBuilder
     {
         // Serves the files under rootPath/contentPath for requests below /requestedPath/.
-        public static Func<NancyContext, string, Response> AddDirectory(string requestedPath, string contentPath = null)
+        public static Func<NancyContext, string, Response> AddDirectory(string requestedPath, string contentPath)
         {
             var prefix = "/" + requestedPath.Trim('/') + "/";
             return (ctx, rootPath) =>
             {
                 if (!ctx.Request.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return null;
-                var dir = Path.GetFullPath(Path.Combine(rootPath, (contentPath ?? requestedPath).Trim('/')));
+                var dir = Path.GetFullPath(Path.Combine(rootPath, contentPath.Trim('/')));
                 var file = Path.GetFullPath(Path.Combine(dir, ctx.Request.Path.Substring(prefix.Length)));
                 if (!file.StartsWith(dir + Path.DirectorySeparatorChar) || !File.Exists(file)) return null;
                 return new StreamResponse(() => File.OpenRead(file), MimeTypes.GetMimeType(file));

@@ -59,7 +59,7 @@ namespace Nancy.Hosting.Aspnet
                 catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
             }).Where(t => t.IsClass && !t.IsAbstract).ToArray();
 
-            var type = types.FirstOrDefault(t => t.IsSubclassOf(typeof(DefaultNancyBootstrapper))) ?? typeof(DefaultNancyBootstrapper);
+            var type = types.First(t => t.IsSubclassOf(typeof(DefaultNancyBootstrapper)));
             var instance = (DefaultNancyBootstrapper)Activator.CreateInstance(type);
             instance.Initialise();
             modules = types.Where(t => t.IsSubclassOf(typeof(NancyModule))).ToArray();
@@ -69,11 +69,9 @@ namespace Nancy.Hosting.Aspnet
         private static Response Handle(NancyContext context)
         {
             var rootPath = new DefaultRootPathProvider().GetRootPath();
-            context.Response = bootstrapper.Conventions.StaticContentsConventions.Select(c => c(context, rootPath)).FirstOrDefault(r => r != null)
+            return bootstrapper.Conventions.StaticContentsConventions.Select(c => c(context, rootPath)).FirstOrDefault(r => r != null)
                 ?? bootstrapper.Pipelines.BeforeRequest.Invoke(context)
                 ?? InvokeRoute(context);
-            bootstrapper.Pipelines.AfterRequest.Invoke(context);
-            return context.Response;
         }
 
         // The route with most literal segments that fits the path (the first one on a tie), in a new module.
@@ -119,7 +117,6 @@ namespace Nancy.Hosting.Aspnet
                 case Response response: return response;
                 case Negotiator negotiator: return Json(negotiator.Model, negotiator.StatusCode);
                 case string text: return new TextResponse(text);
-                case HttpStatusCode statusCode: return new Response { StatusCode = statusCode };
                 default: return Json(result, HttpStatusCode.OK);
             }
         }

@@ -14,7 +14,6 @@ namespace Nancy
     public class NancyContext
     {
         public Request Request { get; set; }
-        public Response Response { get; set; }
         public IUserIdentity CurrentUser { get; set; }
         public dynamic Parameters { get; set; } = new DynamicDictionary();
     }
@@ -103,7 +102,6 @@ namespace Nancy.Security
     public interface IUserIdentity
     {
         string UserName { get; }
-        IEnumerable<string> Claims { get; }
     }
 
     public static class ModuleSecurity

@@ -25,7 +25,6 @@ namespace Nancy
         public string Method { get; }
         public string Path { get; }
         internal string RawPath { get; }
-        public Url Url { get; }
         public RequestHeaders Headers { get; }
         public dynamic Query { get; } = new DynamicDictionary();
         public dynamic Form { get; } = new DynamicDictionary();
@@ -40,7 +39,6 @@ namespace Nancy
             if (app.Length > 0 && raw.StartsWith(app, StringComparison.OrdinalIgnoreCase)) raw = raw.Substring(app.Length);
             RawPath = "/" + raw.TrimStart('/');
             Path = Uri.UnescapeDataString(RawPath);
-            Url = new Url { Scheme = r.Url.Scheme, HostName = r.Url.Host, Port = r.Url.Port, BasePath = app, Path = Path, Query = r.Url.Query };
             Headers = new RequestHeaders(r.Headers, r.ContentType);
             foreach (string k in r.QueryString) if (k != null) Query[k] = r.QueryString[k];
 
@@ -66,18 +64,6 @@ namespace Nancy
         }
     }
 
-    public class Url
-    {
-        public string Scheme { get; set; }
-        public string HostName { get; set; }
-        public int? Port { get; set; }
-        public string BasePath { get; set; }
-        public string Path { get; set; }
-        public string Query { get; set; }
-        public string SiteBase => Scheme + "://" + HostName + (Port.HasValue ? ":" + Port : "");
-        public override string ToString() => SiteBase + BasePath + Path + Query;
-    }
-
     public class RequestHeaders
     {
         private readonly NameValueCollection headers;
@@ -89,7 +75,6 @@ namespace Nancy
             this.contentType = contentType;
         }
 
-        public IEnumerable<string> this[string name] => headers.GetValues(name) ?? new string[0];
         public string Authorization => headers["Authorization"] ?? "";
         public string ContentType => headers["Content-Type"] ?? contentType ?? "";
     }
@@ -98,15 +83,9 @@ namespace Nancy
     {
         public HttpFile(HttpMultipartBoundary boundary)
         {
-            ContentType = boundary.ContentType;
-            Name = boundary.Filename;
-            Key = boundary.Name;
             Value = boundary.Value;
         }
 
-        public string ContentType { get; }
-        public string Name { get; }
-        public string Key { get; }
         public Stream Value { get; }
     }
 
@@ -164,10 +143,8 @@ namespace Nancy
             Value = value;
             Name = Regex.Match(headers, "(?<![a-z])name=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
             Filename = Regex.Match(headers, "filename=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
-            ContentType = Regex.Match(headers, "^Content-Type:\\s*(.*?)\\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline).Groups[1].Value;
         }
 
-        public string ContentType { get; }
         public string Filename { get; }
         public string Name { get; }
         public Stream Value { get; }
@@ -180,10 +157,8 @@ namespace Nancy
         public dynamic this[string name]
         {
             get => new DynamicDictionaryValue(values.TryGetValue(name, out var v) ? v : null);
-            set => values[name] = value is DynamicDictionaryValue d ? d.Value : value;
+            set => values[name] = value;
         }
-
-        public IEnumerable<string> Keys => values.Keys;
 
         public override bool TryGetMember(GetMemberBinder binder, out object result)
         {
@@ -197,7 +172,6 @@ namespace Nancy
         public DynamicDictionaryValue(object value) { Value = value; }
 
         public object Value { get; }
-        public bool HasValue => Value != null;
 
         public static implicit operator string(DynamicDictionaryValue d) => d.Value?.ToString();
         public static implicit operator int(DynamicDictionaryValue d) => Convert.ToInt32(d.Value, CultureInfo.InvariantCulture);

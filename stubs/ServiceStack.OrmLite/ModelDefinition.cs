@@ -24,8 +24,7 @@ namespace ServiceStack.OrmLite
     {
         static readonly ConcurrentDictionary<Type, ModelDefinition> Cache = new ConcurrentDictionary<Type, ModelDefinition>();
 
-        public string Name, ModelName, Schema;
-        public Type ModelType;
+        public string ModelName, Schema;
         public FieldDefinition PrimaryKey;
         public List<FieldDefinition> FieldDefinitions = new List<FieldDefinition>(), IgnoredFieldDefinitions = new List<FieldDefinition>();
 
@@ -40,10 +39,9 @@ namespace ServiceStack.OrmLite
         {
             return Cache.GetOrAdd(type, t =>
             {
-                var md = new ModelDefinition { ModelType = t, Name = t.Name, ModelName = t.Name, Schema = t.GetCustomAttribute<SchemaAttribute>()?.Name };
+                var md = new ModelDefinition { ModelName = t.Name, Schema = t.GetCustomAttribute<SchemaAttribute>()?.Name };
                 foreach (var p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    if (p.GetIndexParameters().Length > 0) continue;
                     var f = new FieldDefinition
                     {
                         Name = p.Name, FieldName = p.Name, FieldType = p.PropertyType, PropertyInfo = p,
@@ -54,7 +52,7 @@ namespace ServiceStack.OrmLite
                     (p.IsDefined(typeof(IgnoreAttribute)) || !p.CanWrite ? md.IgnoredFieldDefinitions : md.FieldDefinitions).Add(f);
                 }
                 md.PrimaryKey = md.FieldDefinitions.FirstOrDefault(f => f.IsPrimaryKey)
-                    ?? md.FieldDefinitions.FirstOrDefault(f => f.Name.Equals("Id", StringComparison.OrdinalIgnoreCase)) ?? md.FieldDefinitions[0];
+                    ?? md.FieldDefinitions.FirstOrDefault(f => f.Name.Equals("Id", StringComparison.OrdinalIgnoreCase));
                 md.PrimaryKey.IsPrimaryKey = true;
                 md.PrimaryKey.IsNullable = false;
                 return md;

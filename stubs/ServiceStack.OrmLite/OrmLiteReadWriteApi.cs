@@ -1,6 +1,5 @@
 // Replacement for ServiceStack.OrmLite's IDbConnection extension methods (reads, writes, schema), written for this project.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
@@ -28,7 +27,6 @@ namespace ServiceStack.OrmLite
             if (v == null) return DBNull.Value;
             if (v is bool b) return b ? 1 : 0;
             if (v is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            if (v is Enum) return Convert.ToInt32(v);
             return v;
         }
 
@@ -39,7 +37,6 @@ namespace ServiceStack.OrmLite
             if (t.IsInstanceOfType(v)) return v;
             if (t == typeof(bool)) return v is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToInt64(v) != 0;
             if (t == typeof(DateTime)) return DateTime.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
-            if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(v));
             return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
         }
 
@@ -67,7 +64,7 @@ namespace ServiceStack.OrmLite
         {
             var list = new List<T>();
             var t = typeof(T);
-            var md = t == typeof(string) || t == typeof(byte[]) || t.IsValueType ? null : ModelDefinition.For(t);
+            var md = t == typeof(string) || t.IsValueType ? null : ModelDefinition.For(t);
             using (var r = cmd.ExecuteReader())
                 while (r.Read())
                 {
@@ -106,7 +103,7 @@ namespace ServiceStack.OrmLite
         public static bool CreateTableIfNotExists<T>(this IDbConnection db)
         {
             var md = ModelDefinition<T>.Definition;
-            if (Run(db, c => "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = " + P(c, md.ModelName) + " AND TABLE_SCHEMA = " + P(c, md.Schema ?? "dbo"),
+            if (Run(db, c => "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = " + P(c, md.ModelName) + " AND TABLE_SCHEMA = " + P(c, md.Schema),
                 c => Convert.ToInt64(c.ExecuteScalar())) > 0) return false;
             db.ExecuteSql(D.ToCreateTableStatement(md));
             return true;
@@ -128,15 +125,10 @@ namespace ServiceStack.OrmLite
             return db.Select(expression(new SqlExpression<T>()).WhereExpression);
         }
 
-        // sqlFilter: a WHERE condition (or whole SELECT) whose {0}, {1}… take filterParams as parameters.
+        // sqlFilter: a WHERE condition whose {0}, {1}… take filterParams as parameters.
         public static List<T> Select<T>(this IDbConnection db, string sqlFilter, params object[] filterParams)
         {
-            return Run(db, c =>
-            {
-                var sql = Regex.Replace(sqlFilter, @"\{(\d+)\}", m => P(c, filterParams[int.Parse(m.Groups[1].Value)])).Trim();
-                return sql.StartsWith("SELECT ", StringComparison.OrdinalIgnoreCase) ? sql
-                    : SelectFrom<T>() + (Regex.IsMatch(sql, @"^(WHERE|ORDER)\s", RegexOptions.IgnoreCase) ? " " : " WHERE ") + sql;
-            }, Read<T>);
+            return Run(db, c => SelectFrom<T>() + " WHERE " + Regex.Replace(sqlFilter, @"\{(\d+)\}", m => P(c, filterParams[int.Parse(m.Groups[1].Value)])).Trim(), Read<T>);
         }
 
         public static List<T> Where<T>(this IDbConnection db, Expression<Func<T, bool>> predicate) { return db.Select(predicate); }
@@ -156,8 +148,8 @@ namespace ServiceStack.OrmLite
         public static long Insert<T>(this IDbConnection db, T obj, bool selectIdentity = false)
         {
             var fields = ModelDefinition<T>.Definition.FieldDefinitions.Where(f => !f.AutoIncrement).ToList();
-            Exec(db, c => "INSERT INTO " + Table<T>() + (fields.Count == 0 ? " DEFAULT VALUES" : " (" + string.Join(", ", fields.Select(f => D.GetQuotedName(f.FieldName)))
-                + ") VALUES (" + string.Join(", ", fields.Select(f => P(c, f.GetValue(obj)))) + ")"));
+            Exec(db, c => "INSERT INTO " + Table<T>() + " (" + string.Join(", ", fields.Select(f => D.GetQuotedName(f.FieldName)))
+                + ") VALUES (" + string.Join(", ", fields.Select(f => P(c, f.GetValue(obj)))) + ")");
             return selectIdentity ? db.GetLastInsertId() : 0;
         }
 
@@ -203,7 +195,6 @@ namespace ServiceStack.OrmLite
 
         public string Cond(Expression e)
         {
-            if (!UsesRow(e)) return (bool)Expression.Lambda(e).Compile().DynamicInvoke() ? "1 = 1" : "1 = 0";
             if (e.NodeType == ExpressionType.Not) return "NOT (" + Cond(((UnaryExpression)e).Operand) + ")";
             if (e is MemberExpression) return Sql(e) + " = 1";
             return Sql(e);
@@ -219,23 +210,15 @@ namespace ServiceStack.OrmLite
             var q = SqlServerDialect.Provider;
             switch (e)
             {
-                case UnaryExpression u when u.NodeType == ExpressionType.Convert: return Sql(u.Operand);
-                case UnaryExpression u when u.NodeType == ExpressionType.Not: return "NOT (" + Cond(u.Operand) + ")";
                 case MemberExpression m when m.Expression == row: return q.GetQuotedName(m.Member.Name);
                 case BinaryExpression b when b.NodeType == ExpressionType.AndAlso || b.NodeType == ExpressionType.OrElse:
                     return "(" + Cond(b.Left) + (b.NodeType == ExpressionType.AndAlso ? " AND " : " OR ") + Cond(b.Right) + ")";
                 case BinaryExpression b:
                     string l = Sql(b.Left), r = Sql(b.Right);
                     if (l == "NULL" || r == "NULL") return (l == "NULL" ? r : l) + (b.NodeType == ExpressionType.Equal ? " IS NULL" : " IS NOT NULL");
-                    var op = b.NodeType == ExpressionType.Equal ? " = " : b.NodeType == ExpressionType.NotEqual ? " <> " : b.NodeType == ExpressionType.LessThan ? " < "
-                        : b.NodeType == ExpressionType.LessThanOrEqual ? " <= " : b.NodeType == ExpressionType.GreaterThan ? " > "
-                        : b.NodeType == ExpressionType.GreaterThanOrEqual ? " >= " : throw new NotSupportedException(e.ToString());
+                    var op = b.NodeType == ExpressionType.Equal ? " = " : b.NodeType == ExpressionType.NotEqual ? " <> " : throw new NotSupportedException(e.ToString());
                     return "(" + l + op + r + ")";
                 case MethodCallExpression c when c.Method.Name == "Trim" && c.Arguments.Count == 0: return "LTRIM(RTRIM(" + Sql(c.Object) + "))";
-                case MethodCallExpression c when c.Method.Name == "Replace": return "REPLACE(" + Sql(c.Object) + ", " + Sql(c.Arguments[0]) + ", " + Sql(c.Arguments[1]) + ")";
-                case MethodCallExpression c when c.Method.Name == "Contains" && !UsesRow(c.Object ?? c.Arguments[0]):
-                    var values = ((IEnumerable)Expression.Lambda(c.Object ?? c.Arguments[0]).Compile().DynamicInvoke()).Cast<object>().Select(v => OrmLiteReadWriteApi.P(cmd, v)).ToList();
-                    return values.Count == 0 ? "1 = 0" : Sql(c.Arguments.Last()) + " IN (" + string.Join(", ", values) + ")";
             }
             throw new NotSupportedException(e.ToString());
         }

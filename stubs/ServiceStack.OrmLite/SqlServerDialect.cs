@@ -3,14 +3,11 @@
 using System;
 using System.Data;
 using System.Linq;
-using ServiceStack.Data;
 
 namespace ServiceStack.Data
 {
-    public interface IDbConnectionFactory
-    {
-        IDbConnection OpenDbConnection();
-    }
+    // named only by a using directive of src
+    public interface IDbConnectionFactory { }
 }
 
 namespace ServiceStack.OrmLite
@@ -26,13 +23,13 @@ namespace ServiceStack.OrmLite
 
         public string GetQuotedName(string name) { return "\"" + name + "\""; }
 
-        public string GetQuotedTableName(ModelDefinition md) { return (md.Schema != null ? GetQuotedName(md.Schema) + "." : "") + GetQuotedName(md.ModelName); }
+        public string GetQuotedTableName(ModelDefinition md) { return GetQuotedName(md.Schema) + "." + GetQuotedName(md.ModelName); }
 
         public string GetColumnType(Type t)
         {
             t = Nullable.GetUnderlyingType(t) ?? t;
-            return t == typeof(string) ? "VARCHAR(8000)" : t == typeof(bool) ? "BIT" : t == typeof(long) ? "BIGINT" : t == typeof(DateTime) ? "DATETIME"
-                : t == typeof(byte[]) ? "VARBINARY(MAX)" : t == typeof(double) ? "FLOAT" : t == typeof(decimal) ? "DECIMAL(18,6)" : "INT";
+            return t == typeof(string) ? "VARCHAR(8000)" : t == typeof(bool) ? "BIT" : t == typeof(DateTime) ? "DATETIME"
+                : t == typeof(byte[]) ? "VARBINARY(MAX)" : "INT";
         }
 
         public string GetColumnDefinition(FieldDefinition f)
@@ -64,7 +61,7 @@ namespace ServiceStack.OrmLite
         }
     }
 
-    public class OrmLiteConnectionFactory : IDbConnectionFactory
+    public class OrmLiteConnectionFactory
     {
         public string ConnectionString;
         public SqlServerOrmLiteDialectProvider DialectProvider;

@@ -94,7 +94,7 @@ namespace SqlServerStandIn
             s = Regex.Replace(s, @"\(\s*MAX\s*\)", "", I);
             if (Regex.IsMatch(s, @"^(CREATE|ALTER)\s+TABLE\s", I)) // SQL Server's default collation compares text case-insensitively
                 s = Regex.Replace(s, @"\bN?(VAR)?CHAR\b(\s*\(\s*\d+\s*\))?", "$0 COLLATE NOCASE", I);
-            s = Regex.Replace(s, @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()", I);
+            s = Regex.Replace(s, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", I);
             s = Regex.Replace(s, @"\bGETDATE\s*\(\s*\)", "datetime('now','localtime')", I);
             s = Regex.Replace(s, @"\bINFORMATION_SCHEMA\.TABLES\b", "(SELECT 'main' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
                 "CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table','view') " +
