@@ -16,11 +16,11 @@ public class ArranqueTests
         var r = p.Pede("GET", "api/versao", auth: false);
         Assert.Equal(200, (int)r.StatusCode);
         var v = JObject.Parse(Programa.Corpo(r));
-        Assert.Equal(16, (int)v["App"]);
-        Assert.Equal("2017.2", (string)v["DBVersion"]);
-        Assert.StartsWith("2017.002", (string)v["Version"]);
-        Assert.Contains("127.0.0.1:" + p.Porta, (string)v["URL"]);
-        Assert.Equal((string)p.Get("api/dadosescola")["Nome"], (string)v["NomeEscola"]);
+        Assert.Equal(16, (int)v["app"]);
+        Assert.Equal("2017.2", (string)v["dBVersion"]);
+        Assert.StartsWith("2017.002", (string)v["version"]);
+        Assert.Contains("127.0.0.1:" + p.Porta, (string)v["uRL"]);
+        Assert.Equal((string)p.Get("api/dadosescola")["nome"], (string)v["nomeEscola"]);
         string versoes = p.Sql("Correio.db", "select group_concat(VersaoBD, ' ') from Versao");
         foreach (var ver in new[] { "2014.1", "2016.1", "2017.1", "2017.2" })
             Assert.Contains(ver, versoes);
@@ -43,7 +43,7 @@ public class ArranqueTests
         {
             int e = b.CriaEntidade(ent), r = b.CriaResponsavel(e, resp);
             // off by default: the first request came as http://localhost:PORT/ and left the data alone
-            Assert.Equal(ent, (string)b.Get("api/entidades/" + e)["Designacao"]);
+            Assert.Equal(ent, (string)b.Get("api/entidades/" + e)["designacao"]);
             Assert.Contains("no such table", b.Sql("Correio.db", "select count(*) from _BDAnonimizada"));
             b.Para(false);
             // a copied web root keeps its own Web.config: turn the setting on there and start again
@@ -52,8 +52,8 @@ public class ArranqueTests
             Assert.NotEqual(texto, File.ReadAllText(cfg));
             b = new Programa(pasta);
             Assert.Equal("1", b.Sql("Correio.db", "select count(*) from _BDAnonimizada"));
-            Assert.NotEqual(ent, (string)b.Get("api/entidades/" + e)["Designacao"]);
-            Assert.NotEqual(resp, (string)b.Get("api/responsaveis/" + r)["Nome"]);
+            Assert.NotEqual(ent, (string)b.Get("api/entidades/" + e)["designacao"]);
+            Assert.NotEqual(resp, (string)b.Get("api/responsaveis/" + r)["nome"]);
         }
         finally { b.Para(true); }
     }

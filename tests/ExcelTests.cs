@@ -37,16 +37,16 @@ public class ExcelTests
         {
             var xls = Baixa("api/export/" + rec);
             Assert.Equal(Cabecalho(rec), xls[1]);
-            var ativos = p.Get("api/" + rec).Where(t => !(bool)t["Apagado"] && (int)t["ID"] > 0).Select(t => (string)t["Designacao"]);
+            var ativos = p.Get("api/" + rec).Where(t => !(bool)t["apagado"] && (int)t["iD"] > 0).Select(t => (string)t["designacao"]);
             Assert.Equal(Ordena(ativos), Ordena(xls.Skip(2).Select(l => l[0])));
         }
         Assert.DoesNotContain(Baixa("api/export/tipos"), l => l.Length > 0 && l[0] == inativo);
 
         var ents = Baixa("api/export/entidades");
         Assert.Equal(Cabecalho("entidades").Take(10), ents[1].Take(10));
-        Assert.Equal(p.Get("api/entidades").Count(e => !(bool)e["Apagado"] && (int)e["ID"] != 0), ents.Count - 2);
-        var linha = ents.Single(l => l.Length > 0 && l[0] == (string)p.Get("api/entidades/" + b[2])["Designacao"]);
-        Assert.Contains((string)p.Get("api/responsaveis/" + b[3])["Nome"], linha.Skip(10));
+        Assert.Equal(p.Get("api/entidades").Count(e => !(bool)e["apagado"] && (int)e["iD"] != 0), ents.Count - 2);
+        var linha = ents.Single(l => l.Length > 0 && l[0] == (string)p.Get("api/entidades/" + b[2])["designacao"]);
+        Assert.Contains((string)p.Get("api/responsaveis/" + b[3])["nome"], linha.Skip(10));
     }
 
     [Fact]
@@ -98,10 +98,10 @@ public class ExcelTests
         Assert.Contains($"linha 3: Tipo {novo} criado com sucesso!", msg);
         Assert.Contains($"linha 4: Tipo {novo} já existe.", msg);
         Assert.Contains($"linha 5: Tipo {inativo} já existia mas encontrava-se inativo.", msg);
-        Assert.NotNull(p.PorCampo("api/tipos", "Designacao", novo));
-        Assert.False((bool)p.Get("api/tipos/" + ti)["Apagado"]);
+        Assert.NotNull(p.PorCampo("api/tipos", "designacao", novo));
+        Assert.False((bool)p.Get("api/tipos/" + ti)["apagado"]);
         Assert.Contains($"linha 3: Classificacao {cla} criado com sucesso!", Importa("classificacoes", new object[] { cla }));
-        Assert.NotNull(p.PorCampo("api/classificacoes", "Designacao", cla));
+        Assert.NotNull(p.PorCampo("api/classificacoes", "designacao", cla));
     }
 
     [Fact]
@@ -116,7 +116,7 @@ public class ExcelTests
         Assert.Contains("linha 4: O formato do codigo postal deve ser segundo o adotado em Portugal (ex:1111-111).", msg);
         Assert.Contains("linha 5: Código Postal com formato inválido.", msg);
         Assert.Contains("linha 6: Falta preencher um dos seguintes campos: Nome,Morada,CP e Localidade.", msg);
-        Assert.Equal("1000-001", (string)p.Get("api/entidades/byNome/" + ent).Single()["CodigoPostal"]);
+        Assert.Equal("1000-001", (string)p.Get("api/entidades/byNome/" + ent).Single()["codigoPostal"]);
         Assert.Contains(resp, Baixa("api/export/entidades").Single(l => l.Length > 0 && l[0] == ent));
     }
 
@@ -125,8 +125,8 @@ public class ExcelTests
     {
         int ano = NovoAno();
         var b = p.Bases();
-        string assunto = Nome("Imp"), tipo = (string)p.Get("api/tipos/" + b[0])["Designacao"],
-            cla = (string)p.Get("api/classificacoes/" + b[1])["Designacao"], ent = (string)p.Get("api/entidades/" + b[2])["Designacao"];
+        string assunto = Nome("Imp"), tipo = (string)p.Get("api/tipos/" + b[0])["designacao"],
+            cla = (string)p.Get("api/classificacoes/" + b[1])["designacao"], ent = (string)p.Get("api/entidades/" + b[2])["designacao"];
         Func<string, int, object, string, string, string, object[]> linha = (tc, num, a, c, e, t) => new object[]
             { tc, num, new DateTime(2024, 3, 4).ToOADate(), null, "ref", assunto, c ?? cla, e ?? ent, t ?? tipo, "Sim", "Não", "Não", a, null, null, null, null, "vref", "nref" };
         string msg = Importa("correspondencias", linha("Entrada", 5, ano, null, null, null), linha("Entrada", 5, ano, null, null, null),
@@ -140,8 +140,8 @@ public class ExcelTests
         Assert.Contains("linha 8: A Entidade 'Nenhuma' não está criada no programa.", msg);
         Assert.Contains("linha 9: O Tipo 'Nenhum' não está criado no programa.", msg);
         var c5 = p.Get($"api/Correspondencia/CorrespondenciaUnica/5/{ano}/Entrada");
-        Assert.Equal(assunto, (string)c5["Assunto"]);
-        Assert.True((bool)c5["Importante"]);
+        Assert.Equal(assunto, (string)c5["assunto"]);
+        Assert.True((bool)c5["importante"]);
         Assert.Single(p.Get("api/Correspondencia/" + ano));
         Assert.Equal("6", p.Texto("GET", $"api/Correspondencia/ProximoNumero/Entrada/{ano}").Trim());
     }

@@ -141,13 +141,13 @@ public class Programa : IDisposable
     public int CriaTipo(string nome)
     {
         J("POST", "api/tipos/" + IpUser, new { Designacao = nome });
-        return (int)PorCampo("api/tipos", "Designacao", nome)["ID"];
+        return (int)PorCampo("api/tipos", "designacao", nome)["iD"];
     }
 
     public int CriaClassificacao(string nome)
     {
         J("POST", "api/classificacoes/" + IpUser, new { Designacao = nome });
-        return (int)PorCampo("api/classificacoes", "Designacao", nome)["ID"];
+        return (int)PorCampo("api/classificacoes", "designacao", nome)["iD"];
     }
 
     public int CriaEntidade(string nome) => int.Parse((string)J("POST", "api/entidades/" + IpUser,
@@ -156,7 +156,7 @@ public class Programa : IDisposable
     public int CriaResponsavel(int entidade, string nome)
     {
         J("POST", "api/responsaveis/" + IpUser, new { Nome = nome, Observacao = "obs", IDentidade = new { ID = entidade } });
-        return (int)PorCampo("api/responsaveis", "Nome", nome)["ID"];
+        return (int)PorCampo("api/responsaveis", "nome", nome)["iD"];
     }
 
     // a tipo, classificação, entidade and responsável of its own, for correspondências
@@ -179,7 +179,7 @@ public class Programa : IDisposable
     public JObject CriaCorrespondencia(JObject c) => (JObject)J("POST", "api/Correspondencia/" + IpUser, c);
 
     // the logs whose stored description holds the text
-    public List<JToken> Logs(string contem) => Get("api/logs").Where(l => ((string)l["Descricao"] ?? "").Contains(contem)).ToList();
+    public List<JToken> Logs(string contem) => Get("api/logs").Where(l => ((string)l["descricao"] ?? "").Contains(contem)).ToList();
 
     public string Sql(string bd, string consulta)
     {

@@ -17,12 +17,12 @@ public class TabelasTests
     {
         var d = (JObject)p.Get("api/dadosescola");
         string tel = Nome("21");
-        d["Telefone"] = tel;
+        d["telefone"] = tel;
         p.J("PUT", "api/dadosescola/" + IpUser, d);
-        Assert.Equal(tel, (string)p.Get("api/dadosescola")["Telefone"]);
+        Assert.Equal(tel, (string)p.Get("api/dadosescola")["telefone"]);
         var log = p.Logs(tel).Single();
-        Assert.Equal("teste", (string)log["CreatedBy"]);
-        Assert.Equal("127.0.0.1", (string)log["IP"]);
+        Assert.Equal("teste", (string)log["createdBy"]);
+        Assert.Equal("127.0.0.1", (string)log["iP"]);
     }
 
     [Fact]
@@ -31,8 +31,8 @@ public class TabelasTests
         string ano = NovoAno().ToString();
         var r = p.Pede("POST", "api/configuracoes/" + IpUser, Json(new { Ano = ano }));
         Assert.Equal(201, (int)r.StatusCode);
-        Assert.Equal(ano, (string)JObject.Parse(Corpo(r))["Ano"]);
-        Assert.Equal(ano, (string)p.Get("api/configuracoes")["Ano"]);
+        Assert.Equal(ano, (string)JObject.Parse(Corpo(r))["ano"]);
+        Assert.Equal(ano, (string)p.Get("api/configuracoes")["ano"]);
         Assert.Single(p.Logs("\"Ano\":\"" + ano + "\""));
     }
 
@@ -41,12 +41,12 @@ public class TabelasTests
     {
         string nome = Nome("Tipo"), novo = nome + "b";
         int id = p.CriaTipo(nome);
-        Assert.Equal(nome, (string)p.Get("api/tipos/" + id)["Designacao"]);
+        Assert.Equal(nome, (string)p.Get("api/tipos/" + id)["designacao"]);
         Assert.True((bool)p.Get("api/tipos/podeSerEliminada/" + id));
         p.J("PUT", $"api/tipos/{id}/{IpUser}", new { ID = id, Designacao = novo });
-        Assert.NotNull(p.PorCampo("api/tipos", "Designacao", novo));
+        Assert.NotNull(p.PorCampo("api/tipos", "designacao", novo));
         p.J("PUT", $"api/tipos/{id}/{IpUser}", new { ID = id, Designacao = novo, Apagado = true });
-        Assert.True((bool)p.Get("api/tipos/" + id)["Apagado"]);
+        Assert.True((bool)p.Get("api/tipos/" + id)["apagado"]);
         Assert.Equal(3, p.Logs(nome).Count);
     }
 
@@ -65,9 +65,9 @@ public class TabelasTests
         int id = p.CriaClassificacao(nome);
         Assert.True((bool)p.Get("api/classificacoes/podeSerEliminada/" + id));
         p.J("PUT", "api/classificacoes/" + IpUser, new { ID = id, Designacao = novo });
-        Assert.NotNull(p.PorCampo("api/classificacoes", "Designacao", novo));
+        Assert.NotNull(p.PorCampo("api/classificacoes", "designacao", novo));
         p.J("PUT", "api/classificacoes/" + IpUser, new { ID = id, Designacao = novo, Apagado = true });
-        Assert.True((bool)p.Get("api/classificacoes/" + id)["Apagado"]);
+        Assert.True((bool)p.Get("api/classificacoes/" + id)["apagado"]);
         Assert.Equal(3, p.Logs(nome).Count);
         Assert.Equal(404, (int)p.Pede("GET", "api/classificacoes/987654").StatusCode);
     }
@@ -78,18 +78,18 @@ public class TabelasTests
         string nome = Nome("Ent"), novo = nome + "b", resp = Nome("Resp");
         int id = p.CriaEntidade(nome);
         var e = (JObject)p.Get("api/entidades/" + id);
-        Assert.Equal("1000-001", (string)e["CodigoPostal"]);
-        Assert.Equal(id, (int)p.Get("api/entidades/byNome/" + nome).Single()["ID"]);
+        Assert.Equal("1000-001", (string)e["codigoPostal"]);
+        Assert.Equal(id, (int)p.Get("api/entidades/byNome/" + nome).Single()["iD"]);
         Assert.True((bool)p.Get("api/entidades/podeSerEliminada/" + id));
         p.CriaResponsavel(id, resp);
-        e["Designacao"] = novo;
+        e["designacao"] = novo;
         p.J("PUT", $"api/entidades/{id}/{IpUser}", e);
-        Assert.NotNull(p.PorCampo("api/entidades", "Designacao", novo));
-        Assert.Contains(resp, (string)p.Logs("\"Designacao_anterior\":\"" + nome).Single()["Descricao"]);
-        e["Apagado"] = true;
+        Assert.NotNull(p.PorCampo("api/entidades", "designacao", novo));
+        Assert.Contains(resp, (string)p.Logs("\"Designacao_anterior\":\"" + nome).Single()["descricao"]);
+        e["apagado"] = true;
         p.J("PUT", $"api/entidades/{id}/{IpUser}", e);
-        Assert.True((bool)p.Get("api/entidades/" + id)["Apagado"]);
-        Assert.Superset(new[] { "Entidade criada", "Entidade alterada", "Entidade apagada" }.ToHashSet(), p.Logs(nome).Select(l => (string)l["Accao"]).ToHashSet());
+        Assert.True((bool)p.Get("api/entidades/" + id)["apagado"]);
+        Assert.Superset(new[] { "Entidade criada", "Entidade alterada", "Entidade apagada" }.ToHashSet(), p.Logs(nome).Select(l => (string)l["accao"]).ToHashSet());
         Assert.Equal(404, (int)p.Pede("GET", "api/entidades/987654").StatusCode);
     }
 
@@ -102,7 +102,7 @@ public class TabelasTests
         Assert.True((bool)p.Get("api/entidades/exists/" + Uri.EscapeDataString("Escola  Secundaria" + marca)));
         Assert.False((bool)p.Get($"api/entidades/exists/{junto}/{id}"));
         Assert.False((bool)p.Get("api/entidades/exists/Outra" + marca));
-        Assert.Equal(nome, (string)p.Get("api/entidades/byNome/" + junto).Single()["Designacao"]);
+        Assert.Equal(nome, (string)p.Get("api/entidades/byNome/" + junto).Single()["designacao"]);
     }
 
     [Fact]
@@ -112,14 +112,14 @@ public class TabelasTests
         string nome = Nome("Resp");
         int id = p.CriaResponsavel(e, nome);
         var r = (JObject)p.Get("api/responsaveis/" + id);
-        Assert.Equal(e, (int)r["IDentidade"]["ID"]);
+        Assert.Equal(e, (int)r["iDentidade"]["iD"]);
         Assert.True((bool)p.Get("api/responsaveis/podeSerEliminada/" + id));
-        r["Nome"] = nome + "b";
+        r["nome"] = nome + "b";
         p.J("PUT", "api/responsaveis/" + IpUser, r);
-        Assert.Equal(nome + "b", (string)p.Get("api/responsaveis/" + id)["Nome"]);
+        Assert.Equal(nome + "b", (string)p.Get("api/responsaveis/" + id)["nome"]);
         p.J("DELETE", $"api/responsaveis/{id}/{IpUser}");
         var depois = p.Pede("GET", "api/responsaveis/" + id);
-        Assert.True(404 == (int)depois.StatusCode || (bool)JObject.Parse(Corpo(depois))["Apagado"]);
+        Assert.True(404 == (int)depois.StatusCode || (bool)JObject.Parse(Corpo(depois))["apagado"]);
         Assert.Equal(3, p.Logs(nome).Count);
     }
 
@@ -128,15 +128,15 @@ public class TabelasTests
     {
         string nome = Nome("Oficio");
         p.J("POST", "api/oficios/" + IpUser, new { Nome = nome, Assunto = "Convite", Oficio = "Texto do ofício" });
-        var o = p.PorCampo("api/oficios", "Nome", nome);
-        int id = (int)o["ID"];
-        Assert.Equal("Convite", (string)p.Get("api/oficios/" + id)["Assunto"]);
+        var o = p.PorCampo("api/oficios", "nome", nome);
+        int id = (int)o["iD"];
+        Assert.Equal("Convite", (string)p.Get("api/oficios/" + id)["assunto"]);
         string sugerido = p.Texto("GET", "api/oficios/SugereNomeDuplicado/" + nome);
         Assert.Contains(nome, sugerido);
         Assert.NotEqual(nome, sugerido);
-        o["Assunto"] = "Reunião";
+        o["assunto"] = "Reunião";
         p.J("PUT", "api/oficios/" + IpUser, o);
-        Assert.Equal("Reunião", (string)p.Get("api/oficios/" + id)["Assunto"]);
+        Assert.Equal("Reunião", (string)p.Get("api/oficios/" + id)["assunto"]);
         p.J("DELETE", $"api/oficios/{id}/{IpUser}");
         Assert.Equal(404, (int)p.Pede("GET", "api/oficios/" + id).StatusCode);
         Assert.Equal(404, (int)p.Pede("DELETE", $"api/oficios/{id}/{IpUser}").StatusCode);
@@ -149,10 +149,10 @@ public class TabelasTests
         string nome = Nome("Tipo");
         p.CriaTipo(nome);
         var l = p.Logs(nome).Single();
-        Assert.Equal("teste", (string)l["CreatedBy"]);
-        Assert.Contains(nome, (string)l["PrettyPrint"]);
-        Assert.All(p.Get("api/logs"), x => Assert.False(string.IsNullOrEmpty((string)x["Accao"]) || string.IsNullOrEmpty((string)x["PrettyPrint"])));
-        Assert.Contains((string)l["Accao"], p.Get("api/logs/categorias").Select(c => (string)c));
+        Assert.Equal("teste", (string)l["createdBy"]);
+        Assert.Contains(nome, (string)l["prettyPrint"]);
+        Assert.All(p.Get("api/logs"), x => Assert.False(string.IsNullOrEmpty((string)x["accao"]) || string.IsNullOrEmpty((string)x["prettyPrint"])));
+        Assert.Contains((string)l["accao"], p.Get("api/logs/categorias").Select(c => (string)c));
     }
 
     [Fact]

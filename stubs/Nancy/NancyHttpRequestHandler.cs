@@ -1,8 +1,11 @@
 // Replacement for Nancy.Hosting.Aspnet (the ASP.NET handler that runs the Nancy application), written for this project.
 using System;
+using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Web;
 using System.Web.Compilation;
 using Nancy.Json;
@@ -124,10 +127,44 @@ namespace Nancy.Hosting.Aspnet
         private static Response Json(object model, HttpStatusCode statusCode)
         {
             if (model == null) return new Response { StatusCode = statusCode };
-            var json = JsonSerializer.SerializeToString(model, model.GetType());
+            var json = new StringBuilder();
+            WriteJson(json, model);
             if (json.Length > JsonSettings.MaxJsonLength)
                 throw new InvalidOperationException("The length of the JSON string exceeds the value set on JsonSettings.MaxJsonLength.");
-            return new TextResponse(json, "application/json") { StatusCode = statusCode };
+            return new TextResponse(json.ToString(), "application/json") { StatusCode = statusCode };
+        }
+
+        // As Nancy 1.x's default serializer: each name with its first letter lower-cased, ISO 8601 dates, nulls kept.
+        private static void WriteJson(StringBuilder json, object value)
+        {
+            if (value == null) json.Append("null");
+            else if (value is DateTime date) json.Append('"').Append(date.ToString("o", CultureInfo.InvariantCulture)).Append('"');
+            else if (value is string || value.GetType().IsPrimitive || value is decimal || value is Guid)
+                json.Append(JsonSerializer.SerializeToString(value, value.GetType()));
+            else if (value is IEnumerable items)
+            {
+                json.Append('[');
+                var first = true;
+                foreach (var item in items)
+                {
+                    if (!first) json.Append(',');
+                    first = false;
+                    WriteJson(json, item);
+                }
+                json.Append(']');
+            }
+            else
+            {
+                json.Append('{');
+                var properties = value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.GetIndexParameters().Length == 0);
+                foreach (var p in properties)
+                {
+                    if (json[json.Length - 1] != '{') json.Append(',');
+                    json.Append('"').Append(char.ToLowerInvariant(p.Name[0])).Append(p.Name.Substring(1)).Append("\":");
+                    WriteJson(json, p.GetValue(value));
+                }
+                json.Append('}');
+            }
         }
 
         private static byte[] Render(Response response)
