@@ -1,4 +1,3 @@
-// Modelos da API (JSON) de uma correspondência e dos seus anexos.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,11 +39,20 @@ namespace Correio.Api.Models
         public List<InfoFile> Caminhos { get; set; }
 
         // colunas pela ordem em que ImportService as lê
-        public static string[] FieldsHeader() => new[] { "Tipo Correspondência", "Número", "Data", "Hora", "Referência", "Assunto", "Classificação", "Entidade", "Tipo", "Importante", "Aguarda Resposta", "Confidencial", "Ano Civil", "Resposta", "Nº Resposta Saída", "Data Limite Resposta", "Data Vossa Resposta", "Vossa Ref.", "Nossa Ref." };
+        public static string[] FieldsHeader()
+        {
+            return new[] { "Tipo Correspondência", "Número", "Data", "Hora", "Referência", "Assunto", "Classificação", "Entidade", "Tipo", "Importante", "Aguarda Resposta", "Confidencial", "Ano Civil", "Resposta", "Nº Resposta Saída", "Data Limite Resposta", "Data Vossa Resposta", "Vossa Ref.", "Nossa Ref." };
+        }
 
-        public string[] ExportToArray() => new[] { TipoCorrespondencia, Numero, Data.ToString("yyyy-MM-dd"), Data.ToString("HH:mm"), Referencia, Assunto, ClassificacaoID?.Designacao, EntidadeID?.Designacao, TipoID?.Designacao, SimNao(Importante), SimNao(Aguardaresposta), SimNao(Confidencial), AnoCivil.ToString(), Resposta, RespostaNumeroSaida, DataLimiteResposta.ToString("yyyy-MM-dd"), DataVossaResposta.ToString("yyyy-MM-dd"), VossaResposta, NossaResposta }.Select(x => x ?? "").ToArray();
+        public string[] ExportToArray()
+        {
+            return new[] { TipoCorrespondencia, Numero, Data.ToString("yyyy-MM-dd"), Data.ToString("HH:mm"), Referencia, Assunto, ClassificacaoID?.Designacao, EntidadeID?.Designacao, TipoID?.Designacao, SimNao(Importante), SimNao(Aguardaresposta), SimNao(Confidencial), AnoCivil.ToString(), Resposta, RespostaNumeroSaida, DataLimiteResposta.ToString("yyyy-MM-dd"), DataVossaResposta.ToString("yyyy-MM-dd"), VossaResposta, NossaResposta }.Select(x => x ?? "").ToArray();
+        }
 
-        static string SimNao(bool b) => b ? "Sim" : "Não";
+        static string SimNao(bool b)
+        {
+            return b ? "Sim" : "Não";
+        }
     }
 
     public class InfoFile
@@ -57,6 +65,6 @@ namespace Correio.Api.Models
         public string OriginalName { get; set; }
         public int CorrespondenciaID { get; set; }
         public string CaminhoAbsoluto { get; set; }
-        public string FilePath => SavePath + "\\" + Guid + Path.GetExtension(OriginalName);
+        public string FilePath { get { return SavePath + "\\" + Guid + Path.GetExtension(OriginalName); } }
     }
 }

@@ -1,4 +1,3 @@
-// Modelos da API (JSON): dados da escola, configurações, logotipos, logs, versão, ficheiro recebido e resultado de validação.
 namespace Correio.Api.Models
 {
     public class DadosEscola
@@ -56,7 +55,14 @@ namespace Correio.Api.Models
     {
         public bool IsValid { get; set; }
         public string Message { get; set; }
-        public static ValidationResult ValidResult(string message = null) => new ValidationResult { IsValid = true, Message = message };
-        public static ValidationResult NotValidResult(string message) => new ValidationResult { Message = message };
+        public static ValidationResult ValidResult(string message = null)
+        {
+            return new ValidationResult { IsValid = true, Message = message };
+        }
+
+        public static ValidationResult NotValidResult(string message)
+        {
+            return new ValidationResult { Message = message };
+        }
     }
 }

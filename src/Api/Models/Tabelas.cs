@@ -1,4 +1,3 @@
-// Modelos da API (JSON) das tabelas auxiliares: tipos, classificações, entidades, responsáveis, ofícios.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,8 +8,15 @@ namespace Correio.Api.Models
         public int ID { get; set; }
         public string Designacao { get; set; }
         public bool Apagado { get; set; }
-        public static string[] FieldsHeader() => new[] { "Designação" };
-        public string[] ExportToArray() => new[] { Designacao ?? "" };
+        public static string[] FieldsHeader()
+        {
+            return new[] { "Designação" };
+        }
+
+        public string[] ExportToArray()
+        {
+            return new[] { Designacao ?? "" };
+        }
     }
 
     public class Classificacao
@@ -18,8 +24,15 @@ namespace Correio.Api.Models
         public int ID { get; set; }
         public string Designacao { get; set; }
         public bool Apagado { get; set; }
-        public static string[] FieldsHeader() => new[] { "Designação" };
-        public string[] ExportToArray() => new[] { Designacao ?? "" };
+        public static string[] FieldsHeader()
+        {
+            return new[] { "Designação" };
+        }
+
+        public string[] ExportToArray()
+        {
+            return new[] { Designacao ?? "" };
+        }
     }
 
     public class Entidade
@@ -45,8 +58,11 @@ namespace Correio.Api.Models
             return comResponsavel ? h.Concat(Responsavel.FieldsHeader()).ToArray() : h;
         }
 
-        public string[] ExportToArray() => new[] { Designacao, Morada, CodigoPostal, CodigoPostalLocalidade, Email, NIF, Telefone, Telemovel, Fax, Tratamento }
-            .Concat((Responsaveis ?? new List<Responsavel>()).SelectMany(r => new[] { r.Nome, r.Observacao })).Select(x => x ?? "").ToArray();
+        public string[] ExportToArray()
+        {
+            return new[] { Designacao, Morada, CodigoPostal, CodigoPostalLocalidade, Email, NIF, Telefone, Telemovel, Fax, Tratamento }
+                .Concat((Responsaveis ?? new List<Responsavel>()).SelectMany(r => new[] { r.Nome, r.Observacao })).Select(x => x ?? "").ToArray();
+        }
     }
 
     public class Responsavel
@@ -56,7 +72,10 @@ namespace Correio.Api.Models
         public string Observacao { get; set; }
         public Entidade IDentidade { get; set; }
         public bool Apagado { get; set; }
-        public static string[] FieldsHeader() => new[] { "Nome Responsável", "Observação Responsável" };
+        public static string[] FieldsHeader()
+        {
+            return new[] { "Nome Responsável", "Observação Responsável" };
+        }
     }
 
     public class Oficios

@@ -1,4 +1,3 @@
-// Registo de auditoria: cada alteração é guardada (JSON) sob o nome completo da sua classe e lida de volta por LogService.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,12 +15,43 @@ namespace Correio.Api.Models.Logs_Models
         public abstract string Accao { get; }
         public abstract string PrettyPrint();
 
-        protected static string Texto(params string[] partes) => string.Join("; ", partes.Where(p => !string.IsNullOrEmpty(p)));
-        protected static string Campo(string nome, object v) => F(v) == "" ? null : $"{nome}: '{F(v)}'";
-        protected static string Alterado(string nome, object antes, object depois) => F(antes) == F(depois) ? null : $"{nome}: '{F(antes)}' -> '{F(depois)}'";
-        protected static string Se(bool b, string texto) => b ? texto : null;
-        protected static string Nomes(List<Responsavel> l) => l == null ? null : string.Join(", ", l.Select(r => string.IsNullOrEmpty(r.Observacao) ? r.Nome : $"{r.Nome} ({r.Observacao})"));
-        static string F(object v) => v is DateTime d ? d.ToString("dd/MM/yyyy HH:mm") : v?.ToString() ?? "";
+        protected static string Texto(params string[] partes)
+        {
+            return string.Join("; ", partes.Where(p => !string.IsNullOrEmpty(p)));
+        }
+
+        protected static string Campo(string nome, object v)
+        {
+            return Formata(v) == "" ? null : $"{nome}: '{Formata(v)}'";
+        }
+
+        protected static string Alterado(string nome, object antes, object depois)
+        {
+            return Formata(antes) == Formata(depois) ? null : $"{nome}: '{Formata(antes)}' -> '{Formata(depois)}'";
+        }
+
+        protected static string SeVerdade(bool b, string texto)
+        {
+            return b ? texto : null;
+        }
+
+        protected static string Nomes(List<Responsavel> l)
+        {
+            return l == null ? null : string.Join(", ", l.Select(r => string.IsNullOrEmpty(r.Observacao) ? r.Nome : $"{r.Nome} ({r.Observacao})"));
+        }
+
+        static string Formata(object v)
+        {
+            if (v is DateTime)
+            {
+                return ((DateTime)v).ToString("dd/MM/yyyy HH:mm");
+            }
+            if (v == null)
+            {
+                return "";
+            }
+            return v.ToString() ?? "";
+        }
     }
 
     // registos de uma correspondência (entrada ou saída)
@@ -30,12 +60,15 @@ namespace Correio.Api.Models.Logs_Models
         public string TipoCorrespondencia { get; set; }
         public string Numero { get; set; }
         public int AnoCivil { get; set; }
-        protected string Registo => $"{TipoCorrespondencia} nº {Numero}/{AnoCivil}";
+        protected string Registo { get { return $"{TipoCorrespondencia} nº {Numero}/{AnoCivil}"; } }
     }
 
     public abstract class DesignacaoLog : LogBase
     {
         public string Designacao { get; set; }
-        public override string PrettyPrint() => Campo("Designação", Designacao);
+        public override string PrettyPrint()
+        {
+            return Campo("Designação", Designacao);
+        }
     }
 }
