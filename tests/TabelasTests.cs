@@ -96,13 +96,21 @@ public class TabelasTests
     [Fact]
     public void DesignacaoDaEntidadeComparadaSemEspacos()
     {
-        string marca = Nome(""), nome = "Escola Secundaria " + marca, junto = "EscolaSecundaria" + marca;
+        string marca = Nome(""), nome = "Escola Secundária " + marca, junto = Uri.EscapeDataString("EscolaSecundária" + marca);
         int id = p.CriaEntidade(nome);
         Assert.True((bool)p.Get("api/entidades/exists/" + junto));
-        Assert.True((bool)p.Get("api/entidades/exists/" + Uri.EscapeDataString("Escola  Secundaria" + marca)));
+        Assert.True((bool)p.Get("api/entidades/exists/" + Uri.EscapeDataString("Escola  Secundária" + marca)));
         Assert.False((bool)p.Get($"api/entidades/exists/{junto}/{id}"));
         Assert.False((bool)p.Get("api/entidades/exists/Outra" + marca));
         Assert.Equal(nome, (string)p.Get("api/entidades/byNome/" + junto).Single()["designacao"]);
+        // as SQL Server's default collation: case-insensitive for every letter, accent-sensitive
+        Assert.True((bool)p.Get("api/entidades/exists/" + Uri.EscapeDataString("ESCOLASECUNDÁRIA" + marca.ToUpperInvariant())));
+        Assert.False((bool)p.Get("api/entidades/exists/" + Uri.EscapeDataString("escolasecundaria" + marca)));
+        Assert.Equal(nome, (string)p.Get("api/entidades/byNome/" + Uri.EscapeDataString("escolasecundária" + marca)).Single()["designacao"]);
+        string tipo = Nome("Ofício");
+        p.CriaTipo(tipo);
+        p.J("POST", "api/tipos/" + IpUser, new { Designacao = tipo.ToUpperInvariant() });
+        Assert.Single(p.Get("api/tipos"), t => ((string)t["designacao"]).ToUpperInvariant() == tipo.ToUpperInvariant());
     }
 
     [Fact]

@@ -9,7 +9,7 @@ namespace SqlServerStandIn
 {
     public class SqlServerConnection : DbConnection
     {
-        static SqlServerConnection() { SqliteFunction.RegisterFunction(typeof(Concat)); SqliteFunction.RegisterFunction(typeof(ParteXml)); }
+        static SqlServerConnection() { SqliteFunction.RegisterFunction(typeof(Concat)); SqliteFunction.RegisterFunction(typeof(ParteXml)); SqliteFunction.RegisterFunction(typeof(Latin1GeneralCiAs)); }
 
         private string _cs;
         internal SqliteConnection Sqlite;
@@ -45,6 +45,13 @@ namespace SqlServerStandIn
     class Concat : SqliteFunction
     {
         public override object Invoke(object[] args) { return string.Concat(Array.ConvertAll(args, a => a is DBNull ? "" : Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture))); }
+    }
+
+    // SQL Server's default collation: case-insensitive for every letter, accent-sensitive.
+    [SqliteFunction(Name = "Latin1_General_CI_AS", FuncType = FunctionType.Collation)]
+    class Latin1GeneralCiAs : SqliteFunction
+    {
+        public override int Compare(string x, string y) { return System.Globalization.CultureInfo.InvariantCulture.CompareInfo.Compare(x, y, System.Globalization.CompareOptions.IgnoreCase); }
     }
 
     // XML_PARTE(texto, n): the n-th dot-separated integer of texto, for CAST(... AS XML).value('/x[n]','int').

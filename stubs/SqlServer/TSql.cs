@@ -92,8 +92,9 @@ namespace SqlServerStandIn
             s = Regex.Replace(s, @"\b(?:BIG)?INT(?:EGER)?\s+(?:NOT\s+NULL\s+)?(?:PRIMARY\s+KEY\s+)?IDENTITY(?:\s*\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?(?:\s+PRIMARY\s+KEY)?",
                 "INTEGER PRIMARY KEY AUTOINCREMENT", I);
             s = Regex.Replace(s, @"\(\s*MAX\s*\)", "", I);
-            if (Regex.IsMatch(s, @"^(CREATE|ALTER)\s+TABLE\s", I)) // SQL Server's default collation compares text case-insensitively
-                s = Regex.Replace(s, @"\bN?(VAR)?CHAR\b(\s*\(\s*\d+\s*\))?", "$0 COLLATE NOCASE", I);
+            if (Regex.IsMatch(s, @"^(CREATE|ALTER)\s+TABLE\s", I)) // SQL Server's default collation, on text columns and on the values sent
+                s = Regex.Replace(s, @"\bN?(VAR)?CHAR\b(\s*\(\s*\d+\s*\))?", "$0 COLLATE Latin1_General_CI_AS", I);
+            s = Regex.Replace(s, @"'(?:[^']|'')*'|@\w+", m => m.Value.StartsWith("@") ? m.Value + " COLLATE Latin1_General_CI_AS" : m.Value);
             s = Regex.Replace(s, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", I);
             s = Regex.Replace(s, @"\bGETDATE\s*\(\s*\)", "datetime('now','localtime')", I);
             s = Regex.Replace(s, @"\bINFORMATION_SCHEMA\.TABLES\b", "(SELECT 'main' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
