@@ -77,8 +77,10 @@ public class CorrespondenciaTests
         int ano = NovoAno();
         int[] b = p.Bases(), livres = p.Bases();
         var s = p.CriaCorrespondencia(Correspondencia("Saida", ano, Nome("S"), b, true));
+        var solta = p.CriaCorrespondencia(Correspondencia("Entrada", ano, Nome("E"), b));   // nº1 like the answered Saida, but nothing answers it
         var e = p.CriaCorrespondencia(Correspondencia("Entrada", ano, Nome("E"), b, respostaNumeroSaida: (string)s["numero"], respostaDataSaida: ano.ToString()));
-        var solta = p.CriaCorrespondencia(Correspondencia("Entrada", ano, Nome("E"), b));
+        var respondida = p.CriaCorrespondencia(Correspondencia("Entrada", ano, Nome("E"), b, true));
+        var resposta = p.CriaCorrespondencia(Correspondencia("Saida", ano, Nome("S"), b, resposta: (string)respondida["numero"], respostaDataSaida: ano.ToString()));
         var rotas = new[] { "tipos", "classificacoes", "entidades", "responsaveis" };
         for (int i = 0; i < 4; i++)
         {
@@ -87,9 +89,10 @@ public class CorrespondenciaTests
         }
         Assert.Equal("423 an answer", (int)p.Pede("DELETE", C + e["iD"]).StatusCode + " an answer");
         Assert.Equal("423 answered", (int)p.Pede("DELETE", C + s["iD"]).StatusCode + " answered");
+        Assert.Equal("423 answered by a Saida", (int)p.Pede("DELETE", C + respondida["iD"]).StatusCode + " answered by a Saida");
         Assert.Equal(202, (int)p.Pede("DELETE", C + solta["iD"]).StatusCode);
         p.J("DELETE", $"{C}{solta["iD"]}/{IpUser}");
-        Assert.Equal(new[] { (int)s["iD"], (int)e["iD"] }, p.Get(C + ano).Select(x => (int)x["iD"]).OrderBy(x => x));
+        Assert.Equal(new[] { s, e, respondida, resposta }.Select(x => (int)x["iD"]), p.Get(C + ano).Select(x => (int)x["iD"]).OrderBy(x => x));
     }
 
     string[] FicheirosDaRaiz() => Directory.GetFiles(p.WebRoot, "*", SearchOption.AllDirectories)
@@ -105,9 +108,12 @@ public class CorrespondenciaTests
             p.Texto("POST", $"{C}anexar/{id}/{nome}/{IpUser}", Ficheiro(dados, nome));
             return p.Get(C + "CorrespondenciaPeloID/" + id)["ficheiros"].Single(f => (string)f["originalName"] == nome);
         };
+        Func<JToken> daLista = () => p.Get("api/Correspondencia").Single(x => (int)x["iD"] == id);   // the cached list
         var antes = FicheirosDaRaiz();
         var pdf = conteudo("pdf");
+        daLista();
         var f1 = anexa("oficio.pdf", pdf);
+        Assert.Equal("oficio.pdf", (string)daLista()["ficheiros"].Single()["originalName"]);
         var guardado = FicheirosDaRaiz().Except(antes).Single();
         Assert.Equal(pdf, File.ReadAllBytes(guardado));
         Assert.Equal(pdf, p.Bytes("api/anexos/" + f1["iD"], out var r));
@@ -115,7 +121,7 @@ public class CorrespondenciaTests
         Assert.Equal(404, (int)p.Pede("POST", $"{C}anexar/987654/x.pdf/{IpUser}", Ficheiro(pdf, "x.pdf")).StatusCode);
         p.J("DELETE", $"api/anexos/{f1["iD"]}/{IpUser}");
         Assert.False(File.Exists(guardado));
-        Assert.Empty(p.Get(C + "CorrespondenciaPeloID/" + id)["ficheiros"]);
+        Assert.Empty(daLista()["ficheiros"]);
         // a file gone from disk answers 404; deleting the correspondência takes its attachments
         var a = conteudo("a");
         var fa = anexa("a.txt", a);
@@ -124,6 +130,7 @@ public class CorrespondenciaTests
         Assert.Equal(404, (int)p.Pede("GET", "api/anexos/" + fa["iD"]).StatusCode);
         p.J("DELETE", $"{C}{id}/{IpUser}");
         Assert.Empty(FicheirosDaRaiz().Except(antes));
+        Assert.DoesNotContain(id, p.Get("api/Correspondencia").Select(x => (int)x["iD"]));
     }
 
     [Fact]
@@ -134,8 +141,9 @@ public class CorrespondenciaTests
         var antes = FicheirosDaRaiz();
         string nome = Nome("Oficio") + ".docx", guid = Guid.NewGuid().ToString("N");
         File.WriteAllText(Path.Combine(p.WebRoot, nome), "novo");
+        p.Get("api/Correspondencia");
         p.J("POST", "api/anexos", new { CorrespondenciaID = id, Guid = guid, OriginalName = nome, CaminhoAbsoluto = nome });
-        Assert.Equal(nome, (string)p.Get(C + "CorrespondenciaPeloID/" + id)["ficheiros"].Single()["originalName"]);
+        Assert.Equal(nome, (string)p.Get("api/Correspondencia").Single(x => (int)x["iD"] == id)["ficheiros"].Single()["originalName"]);
         var movido = FicheirosDaRaiz().Except(antes).Single();
         Assert.Contains(guid, movido);
         Assert.Equal("novo", File.ReadAllText(movido));

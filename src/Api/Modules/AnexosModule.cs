@@ -54,12 +54,14 @@ namespace Correio.Api.Modules
         private object DeleteAnexo(int id, string ip, string user)
         {
             AnexosService.DeleteAnexo(id, ip, user, true);
+            new CorrespondenciaModule(caminhoAPI).LimparCacheCorrespondencias();
             return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         private object AlterarNome()
         {
             AnexosService.AlterarNome(this.Bind<InfoFile>());
+            new CorrespondenciaModule(caminhoAPI).LimparCacheCorrespondencias();
             return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
     }

@@ -366,6 +366,7 @@ namespace Correio.Api.Modules
                 }
             }
 
+            LimparCacheCorrespondencias();
             return this.Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
@@ -387,6 +388,7 @@ namespace Correio.Api.Modules
         public object EliminarCorrespondencia(int id, string ip, string user)
         {
             CorrespondenciaService.Delete(id, ip, user);
+            LimparCacheCorrespondencias();
             return this.Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 

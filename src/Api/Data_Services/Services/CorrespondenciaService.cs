@@ -556,7 +556,7 @@ namespace Correio.Api.DataServices.Services
 
             using (var db = DataConfig.dbFactory.OpenDbConnection())
             {
-                var count = db.Count<CorrespondenciaDB>(q => (q.RespostaDataSaida == corresp.AnoCivil.ToString() &&
+                var count = db.Count<CorrespondenciaDB>(q => (q.RespostaDataSaida == corresp.AnoCivil.ToString() && q.TipoCorrespondencia != corresp.TipoCorrespondencia &&
                                                               ((q.TipoCorrespondencia == "Entrada" && q.RespostaNumeroSaida == corresp.Numero) || (q.TipoCorrespondencia == "Saida" && q.Resposta == corresp.Numero))));
                 return count == 0;
             }
