@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Programa;
 
@@ -118,6 +119,13 @@ public class ExcelTests
         Assert.Contains("linha 6: Falta preencher um dos seguintes campos: Nome,Morada,CP e Localidade.", msg);
         Assert.Equal("1000-001", (string)p.Get("api/entidades/byNome/" + ent).Single()["codigoPostal"]);
         Assert.Contains(resp, Baixa("api/export/entidades").Single(l => l.Length > 0 && l[0] == ent));
+        // imported again unchanged: an inactive one becomes active, an active one already exists
+        var e = (JObject)p.Get("api/entidades/byNome/" + ent).Single();
+        e["apagado"] = true;
+        p.J("PUT", $"api/entidades/{e["iD"]}/{IpUser}", e);
+        Assert.Contains("linha 3: Entidade encontrava-se com estado inativo mas está novamente ativa.", Importa("entidades", linha(ent, "Rua A", "1000-001")));
+        Assert.False((bool)p.Get("api/entidades/" + e["iD"])["apagado"]);
+        Assert.Contains("linha 3: Entidade já existe.", Importa("entidades", linha(ent, "Rua A", "1000-001")));
     }
 
     [Fact]
@@ -128,7 +136,7 @@ public class ExcelTests
         string assunto = Nome("Imp"), tipo = (string)p.Get("api/tipos/" + b[0])["designacao"],
             cla = (string)p.Get("api/classificacoes/" + b[1])["designacao"], ent = (string)p.Get("api/entidades/" + b[2])["designacao"];
         Func<string, int, object, string, string, string, object[]> linha = (tc, num, a, c, e, t) => new object[]
-            { tc, num, new DateTime(2024, 3, 4).ToOADate(), null, "ref", assunto, c ?? cla, e ?? ent, t ?? tipo, "Sim", "Não", "Não", a, null, null, null, null, "vref", "nref" };
+            { tc, num, new DateTime(2024, 3, 4).ToOADate(), 14.0 / 24, "ref", assunto, c ?? cla, e ?? ent, t ?? tipo, "Sim", "Não", "Não", a, null, null, null, null, "vref", "nref" };
         string msg = Importa("correspondencias", linha("Entrada", 5, ano, null, null, null), linha("Entrada", 5, ano, null, null, null),
             linha("Entrada", 6, null, null, null, null), linha("Recebida", 7, ano, null, null, null), linha("Entrada", 8, ano, "Nenhuma", null, null),
             linha("Entrada", 9, ano, null, "Nenhuma", null), linha("Entrada", 10, ano, null, null, "Nenhum"));
@@ -142,6 +150,7 @@ public class ExcelTests
         var c5 = p.Get($"api/Correspondencia/CorrespondenciaUnica/5/{ano}/Entrada");
         Assert.Equal(assunto, (string)c5["assunto"]);
         Assert.True((bool)c5["importante"]);
+        Assert.Equal(new DateTime(2024, 3, 4, 14, 0, 0), (DateTime)c5["data"]);   // a whole hour is kept
         Assert.Single(p.Get("api/Correspondencia/" + ano));
         Assert.Equal("6", p.Texto("GET", $"api/Correspondencia/ProximoNumero/Entrada/{ano}").Trim());
     }

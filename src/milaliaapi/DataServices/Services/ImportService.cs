@@ -138,7 +138,7 @@ namespace Correio.Api.DataServices.Services
 
 
 
-                            if (Hora.Hour > 0 && Hora.Minute > 0)
+                            if (Hora.Hour > 0 || Hora.Minute > 0)
                             {
                                 Data = new DateTime(Data.Year, Data.Month, Data.Day, Hora.Hour, Hora.Minute, 0);
                             }
@@ -677,7 +677,7 @@ namespace Correio.Api.DataServices.Services
 
         private static string ValidacaoObjetosExistentesEmSistema(Entidade EntidadeExistente, DataRow item, string Mensagem, int indexRow, List<Responsavel> ResponsaveisAssociados)
         {
-            
+                bool EntidadeInativa = EntidadeExistente.Apagado;
                 if ( VerificaSeExisteDiferencaEntreEntidadeAimportarEemSistema(EntidadeExistente, new Entidade()
                 {
                     Designacao = item[0].ToString(),
@@ -691,11 +691,11 @@ namespace Correio.Api.DataServices.Services
                     NIF = item[5].ToString(),
                     Tratamento = item[9].ToString(),
                     Responsaveis= ResponsaveisAssociados,
-                    Apagado =  EntidadeExistente.Apagado
+                    Apagado = false
 
                 }))
                 {
-                    if (!EntidadeExistente.Apagado)
+                    if (!EntidadeInativa)
                         return Mensagem += "linha " + (indexRow + 1) + ": Entidade já existe.\r\n";
                     return Mensagem += "linha " + (indexRow + 1) + ": Entidade encontrava-se com estado inativo mas está novamente ativa.\r\n";
             }
