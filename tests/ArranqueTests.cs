@@ -45,6 +45,7 @@ public class ArranqueTests
             // off by default: the first request came as http://localhost:PORT/ and left the data alone
             Assert.Equal(ent, (string)b.Get("api/entidades/" + e)["designacao"]);
             Assert.Contains("no such table", b.Sql("Correio.db", "select count(*) from _BDAnonimizada"));
+            int registos = b.Get("api/logs").Count();
             b.Para(false);
             // a copied web root keeps its own Web.config: turn the setting on there and start again
             string cfg = Path.Combine(pasta, "www", "Web.config"), texto = File.ReadAllText(cfg);
@@ -54,6 +55,11 @@ public class ArranqueTests
             Assert.Equal("1", b.Sql("Correio.db", "select count(*) from _BDAnonimizada"));
             Assert.NotEqual(ent, (string)b.Get("api/entidades/" + e)["designacao"]);
             Assert.NotEqual(resp, (string)b.Get("api/responsaveis/" + r)["nome"]);
+            // the audit log keeps every entry with its Accao, but none of the personal data, users or addresses
+            Assert.Equal(registos, b.Get("api/logs").Count(l => !string.IsNullOrEmpty((string)l["accao"])));
+            string logs = Programa.Corpo(b.Pede("GET", "api/logs"));
+            foreach (var pessoal in new[] { ent, resp, "e@x.pt", "500000000", "\"teste\"", "127.0.0.1" })
+                Assert.DoesNotContain(pessoal, logs);
         }
         finally { b.Para(true); }
     }

@@ -13,4 +13,8 @@ BEGIN
         NIF = dbo.fn_RGPD_Anonimiza(NIF, CAST(500000000 + Id AS NVARCHAR(9)));
     UPDATE dbo.Responsavel SET
         Nome = dbo.fn_RGPD_Anonimiza(Nome, CONCAT(N'Responsavel ', Id));
+    UPDATE dbo.Logs SET
+        Descricao = N'{{}}',
+        CreatedBy = N'anonimo',
+        IP = N'0.0.0.0';
 END
