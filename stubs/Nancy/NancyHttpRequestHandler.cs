@@ -144,11 +144,9 @@ namespace Nancy.Hosting.Aspnet
             else if (value is IEnumerable items)
             {
                 json.Append('[');
-                var first = true;
                 foreach (var item in items)
                 {
-                    if (!first) json.Append(',');
-                    first = false;
+                    if (json[json.Length - 1] != '[') json.Append(',');
                     WriteJson(json, item);
                 }
                 json.Append(']');
