@@ -18,7 +18,7 @@ public class TabelasTests
         var d = (JObject)p.Get("api/dadosescola");
         string tel = Nome("21");
         d["telefone"] = tel;
-        p.J("PUT", "api/dadosescola/" + IpUser, d);
+        p.J("PUT", "api/dadosescola/outro-endereco/outro", d);   // the log keeps the authenticated user and the request's address, not the route's
         Assert.Equal(tel, (string)p.Get("api/dadosescola")["telefone"]);
         var log = p.Logs(tel).Single();
         Assert.Equal("teste", (string)log["createdBy"]);

@@ -30,6 +30,7 @@ namespace Nancy
         public dynamic Form { get; } = new DynamicDictionary();
         public RequestStream Body { get; }
         public IEnumerable<HttpFile> Files { get; }
+        public string UserHostAddress { get; }
 
         internal Request(HttpRequest r)
         {
@@ -40,6 +41,7 @@ namespace Nancy
             RawPath = "/" + raw.TrimStart('/');
             Path = Uri.UnescapeDataString(RawPath);
             Headers = new RequestHeaders(r.Headers, r.ContentType);
+            UserHostAddress = r.UserHostAddress;
             foreach (string k in r.QueryString) if (k != null) Query[k] = r.QueryString[k];
 
             var ms = new MemoryStream();
