@@ -66,14 +66,14 @@ public class ExcelTests
         {
             var r = p.Pede("GET", "api/" + antigo);
             Assert.Equal(303, (int)r.StatusCode);
-            Assert.EndsWith("api/import/" + novo, r.Headers.GetValues("Location").Single());
+            Assert.Equal("/api/import/" + novo, r.Headers.Location.ToString());
         }
         foreach (var (antigo, novo) in new[] { ("up", "correspondencias"), ("importacaotipos", "tipos"),
             ("importacaoclassificacao", "classificacoes"), ("importacaoentidade", "entidades") })
         {
             var r = p.Pede("POST", $"api/{antigo}/{IpUser}");
-            Assert.Equal(303, (int)r.StatusCode);
-            Assert.EndsWith($"api/import/{novo}/{IpUser}", r.Headers.GetValues("Location").Single());
+            Assert.Equal(307, (int)r.StatusCode);   // the client sends the same POST, with its file, to the new address
+            Assert.Equal($"/api/import/{novo}/{IpUser}", r.Headers.Location.ToString());
         }
     }
 

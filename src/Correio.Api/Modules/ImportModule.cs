@@ -54,22 +54,22 @@ namespace Correio.Api.Modules
 
             Get["api/up"] = _ =>
             {
-                return Response.AsRedirect(rootPath+templatePath+correspondencia);
+                return Response.AsRedirect("~/" + rootPath + templatePath + correspondencia);
             };
 
             Get["api/templatetipos"] = _ =>
             {
-                return Response.AsRedirect(rootPath + templatePath + tipos);
+                return Response.AsRedirect("~/" + rootPath + templatePath + tipos);
             };
 
             Get["api/templateclassificacoes"] = _ =>
             {
-                return Response.AsRedirect(rootPath + templatePath + classificacoes);
+                return Response.AsRedirect("~/" + rootPath + templatePath + classificacoes);
             };
 
             Get["api/templateentidades"] = _ =>
             {
-                return Response.AsRedirect(rootPath + templatePath + entidades);
+                return Response.AsRedirect("~/" + rootPath + templatePath + entidades);
             };
 
             Post[rootPath + correspondencia + "/{ip}/{user}"] = b =>
@@ -94,26 +94,26 @@ namespace Correio.Api.Modules
 
             Post["api/up/{ip}/{user}"] = b =>
             {
-                string voltar = rootPath + correspondencia + "/" + b.ip + "/" + b.user;
-                return Response.AsRedirect(voltar);
+                string voltar = "~/" + rootPath + correspondencia + "/" + b.ip + "/" + b.user;
+                return Response.AsRedirect(voltar, RedirectResponse.RedirectType.Temporary);
             };
 
             Post["api/importacaotipos/{ip}/{user}"] = b =>
             {
-                string voltar = rootPath + tipos + "/" + b.ip + "/" + b.user;
-                return Response.AsRedirect(voltar);
+                string voltar = "~/" + rootPath + tipos + "/" + b.ip + "/" + b.user;
+                return Response.AsRedirect(voltar, RedirectResponse.RedirectType.Temporary);
             };
 
             Post["api/importacaoclassificacao/{ip}/{user}"] = b =>
             {
-                string voltar = rootPath + classificacoes + "/" + b.ip + "/" + b.user;
-                return Response.AsRedirect(voltar);
+                string voltar = "~/" + rootPath + classificacoes + "/" + b.ip + "/" + b.user;
+                return Response.AsRedirect(voltar, RedirectResponse.RedirectType.Temporary);
             };
 
             Post["api/importacaoentidade/{ip}/{user}"] = b =>
             {
-                string voltar = rootPath + entidades + "/" + b.ip + "/" + b.user;
-                return Response.AsRedirect(voltar);
+                string voltar = "~/" + rootPath + entidades + "/" + b.ip + "/" + b.user;
+                return Response.AsRedirect(voltar, RedirectResponse.RedirectType.Temporary);
             };
         }
 
