@@ -12,7 +12,7 @@ internal static class ExceptionHelper
 
         for (; current != null; current = current.InnerException)
         {
-            string target = current.TargetSite.DeclaringType.FullName + " / " + current.TargetSite.MetadataToken.ToString();
+            string target = current.TargetSite?.DeclaringType.FullName + " / " + current.TargetSite?.MetadataToken.ToString();
             string stackTrace = current.Message + Environment.NewLine + current.StackTrace;
 
             string data = "";
@@ -20,7 +20,7 @@ internal static class ExceptionHelper
             {
                 foreach (object key in current.Data.Keys)
                 {
-                    data = data + key.ToString() + ": " + current.Data[key].ToString() + Environment.NewLine;
+                    data = data + key.ToString() + ": " + current.Data[key]?.ToString() + Environment.NewLine;
                 }
             }
 
