@@ -40,7 +40,11 @@ namespace Correio.Api.Modules
 
         private bool SaveModelo()
         {
-            WordService.SaveModelo(CatchFile(this.Request).Conteudo);
+            var ficheiro = CatchFile(this.Request);
+            if (ficheiro == null)
+                return false;
+
+            WordService.SaveModelo(ficheiro.Conteudo);
             return true;
         }
 
@@ -59,10 +63,15 @@ namespace Correio.Api.Modules
                 if (0 == httpFiles.Count())
                     return null;
 
-                var httpFile = httpFiles.First(b => b.Name.Equals("file"));
+                var httpFile = httpFiles.FirstOrDefault(b => b.Name.Equals("file"));
+                if (httpFile == null)
+                    return null;
+
                 bodyParameter = httpFile.Value;
                 fileName = httpFile.Filename;
             }
+            else
+                return null;
 
             return new MyFile
             {
