@@ -23,9 +23,10 @@ namespace Correio.Api.Modules
         private object GetClassificacoes()
         {
             //--- Verifica se existe em cache ---
-            if (HttpContext.Current.Cache["classificacoes"] != null)
+            var emCache = HttpContext.Current.Cache["classificacoes"];
+            if (emCache != null)
             {
-                return HttpContext.Current.Cache["classificacoes"];
+                return emCache;
             }// if
 
             //--- Vai buscar ao Service ---

@@ -28,8 +28,9 @@ namespace Correio.Api.Modules
         }
         object GetTipos()
         {
-            if (HttpContext.Current.Cache["tipos"] != null)
-                return HttpContext.Current.Cache["tipos"];
+            var emCache = HttpContext.Current.Cache["tipos"];
+            if (emCache != null)
+                return emCache;
 
             var tipos = TiposService.GetTipos().OrderByDescending(x => x.ID).ToArray();
 

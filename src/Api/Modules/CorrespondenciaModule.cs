@@ -97,9 +97,10 @@ namespace Correio.Api.Modules
 
         private object GetAllCorrespondencias()
         {
-            if (HttpContext.Current.Cache["correspondencias"] != null)
+            var emCache = HttpContext.Current.Cache["correspondencias"];
+            if (emCache != null)
             {
-                return HttpContext.Current.Cache["correspondencias"];
+                return emCache;
             }
 
             var correspondencias = CorrespondenciaService.GetCorrespondencias();
@@ -167,9 +168,10 @@ namespace Correio.Api.Modules
         /// </returns>
         private object GetCorrespondenciasEntradaAguardarResposta()
         {
-            if (HttpContext.Current.Cache["EntradaAguardarResposta"] != null)
+            var emCache = HttpContext.Current.Cache["EntradaAguardarResposta"];
+            if (emCache != null)
             {
-                return HttpContext.Current.Cache["EntradaAguardarResposta"];
+                return emCache;
             }
 
             var correspondencias = CorrespondenciaService.GetEntradasAguardarResposta();
@@ -189,9 +191,10 @@ namespace Correio.Api.Modules
         /// </returns>
         private object GetCorrespondenciasSaidasAguardarResposta()
         {
-            if (HttpContext.Current.Cache["SaidasAguardarResposta"] != null)
+            var emCache = HttpContext.Current.Cache["SaidasAguardarResposta"];
+            if (emCache != null)
             {
-                return HttpContext.Current.Cache["SaidasAguardarResposta"];
+                return emCache;
             }
 
             var correspondencias = CorrespondenciaService.GetSaidasAguardarResposta();

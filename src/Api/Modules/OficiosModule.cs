@@ -123,10 +123,11 @@ namespace Correio.Api.Modules
         private IEnumerable<Oficios> DaCacheOficios()
         {
             // Verifica se tem cache
-            if (HttpContext.Current.Cache["oficios"] != null)
+            var emCache = HttpContext.Current.Cache["oficios"];
+            if (emCache != null)
             {
                 // Retorna o cache convertido em uma lista de objetos
-                return (IEnumerable<Oficios>) HttpContext.Current.Cache["oficios"];
+                return (IEnumerable<Oficios>) emCache;
             }
 
             // Retorna caso nao tenha dados no cache

@@ -29,9 +29,10 @@ namespace Correio.Api.Modules
 
         private Object GetResponsaveis()
         {
-            if (HttpContext.Current.Cache["responsaveis"] != null)
+            var emCache = HttpContext.Current.Cache["responsaveis"];
+            if (emCache != null)
             {
-                return HttpContext.Current.Cache["responsaveis"];
+                return emCache;
             }
 
             var responsaveis = ResponsaveisService.GetResponsaveis().OrderByDescending(x => x.ID).ToArray();
