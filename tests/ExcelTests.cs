@@ -80,9 +80,14 @@ public class ExcelTests
     [Fact]
     public void ImportacaoSemFicheiroOuComCabecalhoErrado()
     {
+        var semLinhas = new NPOI.HSSF.UserModel.HSSFWorkbook();
+        semLinhas.CreateSheet("Folha1");
+        var vazio = new System.IO.MemoryStream();
+        semLinhas.Write(vazio);
         foreach (var rec in new[] { "correspondencias", "tipos", "classificacoes", "entidades" })
         {
             Assert.Equal("Não indicou o ficheiro a importar.", p.Texto("POST", $"api/import/{rec}/{IpUser}"));
+            Assert.StartsWith("A primeira linha do ficheiro deve estar vazia", p.Texto("POST", $"api/import/{rec}/{IpUser}", Ficheiro(vazio.ToArray(), rec + ".xls")));
             var cab = Cabecalho(rec);
             cab[0] = "Errado";
             Assert.Contains("A ordem das colunas ou nome das colunas encontra-se errada.", Importa(rec, cab, new object[] { "x" }));
@@ -108,17 +113,19 @@ public class ExcelTests
     [Fact]
     public void ImportaEntidadesValidandoCodigoPostal()
     {
-        string ent = Nome("Ent"), resp = Nome("Resp");
+        string ent = Nome("Ent"), resp = Nome("Resp"), ent2 = Nome("Ent"), resp2 = Nome("Resp");
         Func<string, string, string, object[]> linha = (nome, morada, cp) =>
             new object[] { nome, morada, cp, "Lisboa", "e@x.pt", "500000000", "210000000", null, null, "Exmos. Senhores", resp, "diretor" };
         string msg = Importa("entidades", linha(ent, "Rua A", "1000-001"), linha(Nome("Ent"), "Rua B", "1000X001"),
-            linha(Nome("Ent"), "Rua C", "100-01"), linha(Nome("Ent"), null, "1000-001"));
+            linha(Nome("Ent"), "Rua C", "100-01"), linha(Nome("Ent"), null, "1000-001"),
+            linha(ent2, "Rua D", "1000-001").Take(10).Concat(new object[] { null, null, resp2, "obs" }).ToArray());
         Assert.Contains($"linha 3:Entidade {ent} criada !", msg);
         Assert.Contains("linha 4: O formato do codigo postal deve ser segundo o adotado em Portugal (ex:1111-111).", msg);
         Assert.Contains("linha 5: Código Postal com formato inválido.", msg);
         Assert.Contains("linha 6: Falta preencher um dos seguintes campos: Nome,Morada,CP e Localidade.", msg);
         Assert.Equal("1000-001", (string)p.Get("api/entidades/byNome/" + ent).Single()["codigoPostal"]);
         Assert.Contains(resp, Baixa("api/export/entidades").Single(l => l.Length > 0 && l[0] == ent));
+        Assert.Contains(resp2, Baixa("api/export/entidades").Single(l => l.Length > 0 && l[0] == ent2));   // after a blank responsável
         // imported again unchanged: an inactive one becomes active, an active one already exists
         var e = (JObject)p.Get("api/entidades/byNome/" + ent).Single();
         e["apagado"] = true;

@@ -301,7 +301,7 @@ namespace Correio.Api.DataServices.Services
             }
 
             if (!string.IsNullOrEmpty(mensagem))
-                return ValidationResult.NotValidResult(mensagem);
+                return ValidationResult.ValidResult(mensagem);
             return ValidationResult.ValidResult("****ImportacaoCompletaCsucesso***");
 
         }
@@ -334,11 +334,11 @@ namespace Correio.Api.DataServices.Services
 
             mensagem = null;
 
-            var SheetActiva = reader.AsDataSet().Tables[0];
-
-            SheetActiva.AcceptChanges();
             try
             {
+                var SheetActiva = reader.AsDataSet().Tables[0];
+
+                SheetActiva.AcceptChanges();
                 mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], HeadearDoTipo);
                 if (mensagem != null)
                     return ValidationResult.NotValidResult(mensagem);
@@ -392,8 +392,8 @@ namespace Correio.Api.DataServices.Services
                                 string  NomeResponsaveal = row[totalDasLinhasFixas].ToString();
                                 string ObsResponsaveal = row[totalDasLinhasFixas + 1].ToString();
                                 l.Add(new Responsavel { Nome = NomeResponsaveal, Observacao = ObsResponsaveal });
-                                totalDasLinhasFixas = totalDasLinhasFixas + 2;
                             }
+                            totalDasLinhasFixas = totalDasLinhasFixas + 2;
                         }
 
 
@@ -532,16 +532,16 @@ namespace Correio.Api.DataServices.Services
             }
 
 
-            DataTable SheetActiva = reader.AsDataSet().Tables[0];
-   
             string mensagem = null;
-            mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], NomesDasColunasDoExcel);
-
-            if (mensagem != null)
-                return ValidationResult.NotValidResult(mensagem);
-
             try
             {
+                DataTable SheetActiva = reader.AsDataSet().Tables[0];
+
+                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], NomesDasColunasDoExcel);
+
+                if (mensagem != null)
+                    return ValidationResult.NotValidResult(mensagem);
+
                 for (int i = 2; i < SheetActiva.Rows.Count; i++)
                 {
                     var row = SheetActiva.Rows[i];
