@@ -100,6 +100,12 @@ namespace Correio.Api.DataServices.Services
                             continue;
                         }
 
+                        if (!Int32.TryParse(row[12].ToString(), out _))
+                        {
+                            mensagem += "linha " + (i + 1) + ": Insira um ano civil válido.\r\n";
+                            continue;
+                        }
+
                         if (CorrespondenciaExistentes.Any(x => x.Numero == row[1].ToString() && x.AnoCivil == Int32.Parse(row[12].ToString()) && x.TipoCorrespondencia == row[0].ToString()))
                         {
                             mensagem += "linha " + (i + 1) + ": O registo de " + row[0].ToString() + " com o número " + row[1].ToString() + " de " + row[12].ToString() + " já existe.\r\n";
@@ -188,7 +194,7 @@ namespace Correio.Api.DataServices.Services
                                 }
                                 catch
                                 {
-                                    DataVossaResposta = DateTime.FromOADate((double)DVR);
+                                    DataVossaResposta = DateTime.FromOADate(Convert.ToDouble(DVR));
                                 }
 
                             }
@@ -283,7 +289,7 @@ namespace Correio.Api.DataServices.Services
                         }
                         catch
                         {
-                            return ValidationResult.NotValidResult("Verifique as regras de importação e verifique se cumpre todos os requisitos.");
+                            return ValidationResult.NotValidResult(mensagem + "Verifique as regras de importação e verifique se cumpre todos os requisitos.");
                         }
                     }
                 }
@@ -439,7 +445,7 @@ namespace Correio.Api.DataServices.Services
                         }
                         catch
                         {
-                            return ValidationResult.NotValidResult("Verifique as regras de importação e verifique se cumpre todos os requisitos.");
+                            return ValidationResult.NotValidResult(mensagem + "Verifique as regras de importação e verifique se cumpre todos os requisitos.");
                         }
 
                         foreach(var tmp in l)
