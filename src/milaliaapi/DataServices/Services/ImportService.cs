@@ -100,6 +100,12 @@ namespace Correio.Api.DataServices.Services
                             continue;
                         }
 
+                        if (!Int32.TryParse(row[12].ToString(), out _))
+                        {
+                            mensagem += "linha " + (i + 1) + ": Insira um ano civil válido.\r\n";
+                            continue;
+                        }
+
                         if (CorrespondenciaExistentes.Any(x => x.Numero == row[1].ToString() && x.AnoCivil == Int32.Parse(row[12].ToString()) && x.TipoCorrespondencia == row[0].ToString()))
                         {
                             mensagem += "linha " + (i + 1) + ": O registo de " + row[0].ToString() + " com o número " + row[1].ToString() + " de " + row[12].ToString() + " já existe.\r\n";
@@ -188,7 +194,7 @@ namespace Correio.Api.DataServices.Services
                                 }
                                 catch
                                 {
-                                    DataVossaResposta = DateTime.FromOADate((double)DVR);
+                                    DataVossaResposta = DateTime.FromOADate(Convert.ToDouble(DVR));
                                 }
 
                             }
@@ -283,7 +289,7 @@ namespace Correio.Api.DataServices.Services
                         }
                         catch
                         {
-                            return ValidationResult.NotValidResult("Verifique as regras de importação e verifique se cumpre todos os requisitos.");
+                            return ValidationResult.NotValidResult(mensagem + "Verifique as regras de importação e verifique se cumpre todos os requisitos.");
                         }
                     }
                 }
@@ -301,7 +307,7 @@ namespace Correio.Api.DataServices.Services
             }
 
             if (!string.IsNullOrEmpty(mensagem))
-                return ValidationResult.NotValidResult(mensagem);
+                return ValidationResult.ValidResult(mensagem);
             return ValidationResult.ValidResult("****ImportacaoCompletaCsucesso***");
 
         }
@@ -334,11 +340,11 @@ namespace Correio.Api.DataServices.Services
 
             mensagem = null;
 
-            var SheetActiva = reader.AsDataSet().Tables[0];
-
-            SheetActiva.AcceptChanges();
             try
             {
+                var SheetActiva = reader.AsDataSet().Tables[0];
+
+                SheetActiva.AcceptChanges();
                 mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], HeadearDoTipo);
                 if (mensagem != null)
                     return ValidationResult.NotValidResult(mensagem);
@@ -392,8 +398,8 @@ namespace Correio.Api.DataServices.Services
                                 string  NomeResponsaveal = row[totalDasLinhasFixas].ToString();
                                 string ObsResponsaveal = row[totalDasLinhasFixas + 1].ToString();
                                 l.Add(new Responsavel { Nome = NomeResponsaveal, Observacao = ObsResponsaveal });
-                                totalDasLinhasFixas = totalDasLinhasFixas + 2;
                             }
+                            totalDasLinhasFixas = totalDasLinhasFixas + 2;
                         }
 
 
@@ -439,7 +445,7 @@ namespace Correio.Api.DataServices.Services
                         }
                         catch
                         {
-                            return ValidationResult.NotValidResult("Verifique as regras de importação e verifique se cumpre todos os requisitos.");
+                            return ValidationResult.NotValidResult(mensagem + "Verifique as regras de importação e verifique se cumpre todos os requisitos.");
                         }
 
                         foreach(var tmp in l)
@@ -532,16 +538,16 @@ namespace Correio.Api.DataServices.Services
             }
 
 
-            DataTable SheetActiva = reader.AsDataSet().Tables[0];
-   
             string mensagem = null;
-            mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], NomesDasColunasDoExcel);
-
-            if (mensagem != null)
-                return ValidationResult.NotValidResult(mensagem);
-
             try
             {
+                DataTable SheetActiva = reader.AsDataSet().Tables[0];
+
+                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], NomesDasColunasDoExcel);
+
+                if (mensagem != null)
+                    return ValidationResult.NotValidResult(mensagem);
+
                 for (int i = 2; i < SheetActiva.Rows.Count; i++)
                 {
                     var row = SheetActiva.Rows[i];
