@@ -89,7 +89,7 @@ namespace Correio.Api.DataServices
             foreach (var expressionField in fields)
             {
                 var fieldName = "";
-                var memberExpr = (MemberExpression)expressionField.Body;
+                var memberExpr = (MemberExpression)(expressionField.Body is UnaryExpression conversao ? conversao.Operand : expressionField.Body);
                 // caso já existam propriedades ignoradas, o nome da coluna pode ser diferente da propriedade
                 // pelo que deve ser tratado
                 fieldName = memberExpr.Member != null ? memberExpr.Member.Name : "";
@@ -100,7 +100,7 @@ namespace Correio.Api.DataServices
                 if (fd == null)
                     fd = modelDef.GetFieldDefinition<T>(expressionField);
 
-                if (!sqlColumns.Contains(fd.Name))
+                if (!sqlColumns.Contains(fd.FieldName))
                     continue;
                 var sql = db.GetDialectProvider().ToAlterColumnStatement(typeof(T), fd);
                 db.ExecuteSql(sql);
