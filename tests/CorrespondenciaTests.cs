@@ -180,6 +180,10 @@ public class CorrespondenciaTests
         Assert.True((bool)log["AlterouImportante"]);
         Assert.False((bool?)log["AlterouConfidencial"] ?? false);
         Assert.Equal("1", (string)log["Numero"]);
+        // an edit without a responsável is logged too
+        c["responsavelID"] = null;
+        p.J("PUT", $"{C}{id}/{IpUser}", c);
+        Assert.Single(p.Logs("\"Responsavel_anterior\":\"" + (string)p.Get("api/responsaveis/" + b[3])["nome"]));
         c["apagado"] = true;
         p.J("PUT", $"{C}{id}/{IpUser}", c);
         Assert.Empty(p.Get(C + ano));

@@ -96,7 +96,7 @@ namespace Correio.Api.DataServices.Services
 
             SaveAnexos(collection, doc, ip, user);
 
-            return correspondencia;
+            return collection;
         }
 
         public static Correspondencia Update(Correspondencia correspondencia, InfoFile doc, string ip, string user)
@@ -135,10 +135,10 @@ namespace Correio.Api.DataServices.Services
                 saidaEditada.Assunto_anterior = obj_tmp.Assunto;
                 saidaEditada.Assunto = obj_atual.Assunto;
             }
-            if (obj_tmp.ClassificacaoID.ID != obj_atual.ClassificacaoID.ID)
+            if (obj_tmp.ClassificacaoID?.ID != obj_atual.ClassificacaoID?.ID)
             {
                 saidaEditada.ClassificacaoID_anterior = obj_tmp.ClassificacaoID != null ? obj_tmp.ClassificacaoID.Designacao : ClassificacoesService.GetClassificacao(obj_tmp.ClassificacaoID.ID).Designacao;
-                saidaEditada.ClassificacaoID = obj_atual.ClassificacaoID.Designacao;
+                saidaEditada.ClassificacaoID = obj_atual.ClassificacaoID?.Designacao;
             }
             if (obj_tmp.Data != obj_atual.Data)
             {
@@ -176,20 +176,20 @@ namespace Correio.Api.DataServices.Services
             {
                 saidaEditada.AlterouOficio = true;
             }
-            if (obj_tmp.EntidadeID.ID != obj_atual.EntidadeID.ID)
+            if (obj_tmp.EntidadeID?.ID != obj_atual.EntidadeID?.ID)
             {
                 saidaEditada.EntidadeID_anterior = obj_tmp.EntidadeID != null ? obj_tmp.EntidadeID.Designacao : EntidadesService.GetEntidade(obj_tmp.EntidadeID.ID).Designacao;
-                saidaEditada.EntidadeID = obj_atual.EntidadeID.Designacao;
+                saidaEditada.EntidadeID = obj_atual.EntidadeID?.Designacao;
             }
-            if (obj_tmp.TipoID.ID != obj_atual.TipoID.ID)
+            if (obj_tmp.TipoID?.ID != obj_atual.TipoID?.ID)
             {
                 saidaEditada.TipoID_anterior = obj_tmp.TipoID != null ? obj_tmp.TipoID.Designacao : TiposService.GetTipo(obj_tmp.TipoID.ID).Designacao;
-                saidaEditada.TipoID = obj_atual.TipoID.Designacao;
+                saidaEditada.TipoID = obj_atual.TipoID?.Designacao;
             }
-            if (obj_tmp.ResponsavelID.ID != obj_atual.ResponsavelID.ID)
+            if (obj_tmp.ResponsavelID?.ID != obj_atual.ResponsavelID?.ID)
             {
                 saidaEditada.Responsavel_anterior = obj_tmp.ResponsavelID != null ? obj_tmp.ResponsavelID.Nome : ResponsaveisService.GetResponsavel(obj_tmp.ResponsavelID.ID).Nome;
-                saidaEditada.Responsavel = obj_atual.ResponsavelID.Nome;
+                saidaEditada.Responsavel = obj_atual.ResponsavelID?.Nome;
             }
             if (obj_tmp.NossaResposta != obj_atual.NossaResposta)
             {
