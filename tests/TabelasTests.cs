@@ -48,6 +48,9 @@ public class TabelasTests
         p.J("PUT", $"api/tipos/{id}/{IpUser}", new { ID = id, Designacao = novo, Apagado = true });
         Assert.True((bool)p.Get("api/tipos/" + id)["apagado"]);
         Assert.Equal(3, p.Logs(nome).Count);
+        // created again, the inactive one is active once more
+        Assert.Equal(id, p.CriaTipo(novo));
+        Assert.False((bool)p.Get("api/tipos/" + id)["apagado"]);
     }
 
     [Fact]
@@ -69,6 +72,8 @@ public class TabelasTests
         p.J("PUT", "api/classificacoes/" + IpUser, new { ID = id, Designacao = novo, Apagado = true });
         Assert.True((bool)p.Get("api/classificacoes/" + id)["apagado"]);
         Assert.Equal(3, p.Logs(nome).Count);
+        Assert.Equal(id, p.CriaClassificacao(novo));
+        Assert.False((bool)p.Get("api/classificacoes/" + id)["apagado"]);
         Assert.Equal(404, (int)p.Pede("GET", "api/classificacoes/987654").StatusCode);
     }
 

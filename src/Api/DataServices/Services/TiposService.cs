@@ -78,6 +78,12 @@ namespace Correio.Api.DataServices.Services
                     return (int)db.GetLastInsertId();
                 }
 
+                if (q.First().Apagado)
+                {
+                    q.First().Apagado = false;
+                    db.Update(q.First());
+                }
+
                 return q.First().Id;
             }
         }
