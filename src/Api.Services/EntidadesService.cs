@@ -116,7 +116,7 @@ namespace Correio.Api.DataServices.Services
                 }
                 catch
                 {
-                    retorno = -1;
+                    throw;
                 }
 
             }
