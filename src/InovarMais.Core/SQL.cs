@@ -39,7 +39,13 @@ namespace InovarMais.Core
                 using (var reader = cmd.ExecuteReader())
                 {
                     for (var i = 0; i < reader.FieldCount; i++)
-                        dt.Columns.Add(reader.GetName(i), typeof(object));
+                    {
+                        // nomes repetidos ficam Nome1, Nome2, ... como no SqlDataAdapter
+                        var nome = reader.GetName(i);
+                        for (var repeticao = 1; dt.Columns.Contains(nome); repeticao++)
+                            nome = reader.GetName(i) + repeticao;
+                        dt.Columns.Add(nome, typeof(object));
+                    }
                     while (reader.Read())
                     {
                         var valores = new object[reader.FieldCount];
