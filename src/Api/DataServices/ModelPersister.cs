@@ -9,6 +9,8 @@ namespace Correio.Api.DataServices
 {
     public class ModelPersister
     {
+        private static readonly object bloqueio = new object();
+
         public static void Save<T>(T model, string key)
         {
             var json = model.ToJson();
@@ -62,6 +64,7 @@ namespace Correio.Api.DataServices
 
         private static void SaveModel(string json, string key)
         {
+            lock (bloqueio)
             using (IDbConnection db = DataConfig.dbFactory.OpenDbConnection())
             {
                 if (db.Select<ObjectPersister>(q => q.Where(x => x.Id == key)).Count > 0)

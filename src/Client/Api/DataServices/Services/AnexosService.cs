@@ -58,7 +58,7 @@ namespace Correio.Api.DataServices.Services
             var infoFile = GetAnexo(id);
             var path = Path.Combine(GetRootPath(), SAVE_PATH);
 
-            if (guardaLog)
+            if (guardaLog && infoFile != null)
             {
                 GuardaLogAnexoApagado(infoFile, ip, user);
             }
@@ -93,6 +93,11 @@ namespace Correio.Api.DataServices.Services
             }
 
             var anexo = GetAnexo(id);
+            if (anexo == null)
+            {
+                return null;
+            }
+
             var path = Path.Combine(GetRootPath(), anexo.FilePath);
 
             if (File.Exists(path))
