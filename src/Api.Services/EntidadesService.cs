@@ -1,6 +1,7 @@
 using Correio.Api.Models;
 using Correio.Api.Models.Logs_Models;
 using Correio.ApiDal;
+using Nancy;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
 using System;
@@ -20,6 +21,10 @@ namespace Correio.Api.DataServices.Services
         {
             //carrega anterior
             Entidade eTmp = GetEntidade(entidade.ID);
+            if (eTmp == null)
+            {
+                throw new CorreioAppException(HttpStatusCode.NotFound, "Entidade inexistente!");
+            }
             if (!entidade.Apagado)
             {
                 //obter os responsáveis

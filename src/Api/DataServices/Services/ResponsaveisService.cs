@@ -1,5 +1,6 @@
 using Correio.Api.Models.Logs_Models;
 using Correio.ApiDal;
+using Nancy;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
 using System.Collections.Generic;
@@ -23,6 +24,10 @@ namespace Correio.Api.DataServices.Services
         public static void Update(Responsavel responsavel, string ip, string user)
         {
             var anterior = GetResponsavel(responsavel.ID);
+            if (anterior == null)
+            {
+                throw new CorreioAppException(HttpStatusCode.NotFound, "Responsavel inexistente!");
+            }
             if (!responsavel.Apagado)
             {
                 GuardaLogResponsavelAlterado(anterior, responsavel, ip, user);
