@@ -159,7 +159,7 @@ namespace Correio.Api.DataServices.Services
 
         private static void GuardaLogResponsavelAlterado(Responsavel obj_tmp, Responsavel obj_novo, string ip, string user)
         {
-            var LogObj = new ResponsavelAlterado() { Nome = obj_novo.Nome, Nome_anterior = obj_tmp?.Nome, Observacao = obj_novo.Observacao, Observacao_anterior = obj_tmp?.Observacao };
+            var LogObj = new ResponsavelAlterado() { Nome = obj_novo.Nome, Nome_anterior = obj_tmp.Nome, Observacao = obj_novo.Observacao, Observacao_anterior = obj_tmp.Observacao };
             LogService.AddLog(ip, user, JsonSerializer.SerializeToString(LogObj), LogObj.GetType().FullName);
         }
 
