@@ -38,7 +38,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] TemplateImportacaoTipos()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -53,7 +53,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] TiposToExcel()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -73,7 +73,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] TemplateImportacaoClassificacoes()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -88,7 +88,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] ClassificacoesToExcel()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -108,7 +108,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] TemplateImportacaoEntidades()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -126,22 +126,22 @@ namespace Correio.Api.DataServices
             var list = DataServices.Services.EntidadesService.GetEntidades().Where(x => !x.Apagado && x.ID != 0).OrderBy(x => x.Designacao).ToList();
             var responsaveisBd = DataServices.Services.ResponsaveisService.GetResponsaveis().Where(x => !x.Apagado && x.ID != 0).ToList();
 
-            var count = 0;
+            var maxResponsaveis = 0;
 
             foreach (var ent in list)
             {
                 responsaveisBd.Where(x => x.IDentidade.ID == ent.ID).ToList().ForEach(s => { ent.Responsaveis.Add(s); });
-                count = ent.Responsaveis.Count > count ? ent.Responsaveis.Count : count;
+                maxResponsaveis = ent.Responsaveis.Count > maxResponsaveis ? ent.Responsaveis.Count : maxResponsaveis;
             }
 
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
             xls.CreatSingleShet("Entidades");
 
             var header = Models.Entidade.FieldsHeader();
-            for (int i = 0; i <= count - 1; i++) { header = header.Concat(Models.Responsavel.FieldsHeader()).ToArray(); }
+            for (int i = 0; i <= maxResponsaveis - 1; i++) { header = header.Concat(Models.Responsavel.FieldsHeader()).ToArray(); }
 
             xls.AddRow(header.Select(x => new PretyXLS.Cell(x, 1, defaultColour, defaultAlignment)).ToArray(), 10);
 
@@ -155,7 +155,7 @@ namespace Correio.Api.DataServices
 
         public static byte[] TemplateImportacao()
         {
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();
@@ -172,7 +172,7 @@ namespace Correio.Api.DataServices
         {
             var header = Models.Correspondencia.FieldsHeader();
 
-            var defaultColour = (short)64;
+            var defaultColour = IndexedColors.Automatic.Index;
             var defaultAlignment = HorizontalAlignment.General;
 
             var xls = new PretyXLS();

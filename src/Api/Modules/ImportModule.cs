@@ -140,19 +140,19 @@ namespace Correio.Api.Modules
         #region importacao Tipos
         private dynamic ImportaTipos(string ip, string user)
         {
-            return this.Funcao(Importacoes.ImportacaoTipos, Request.Files, ip, user);
+            return this.ImportaTiposOuClassificacoes(Importacoes.ImportacaoTipos, Request.Files, ip, user);
         }
         #endregion
 
         #region importacao Classificacoes
         private dynamic ImportaClassificacoes(string ip, string user)
         {
-            return this.Funcao(Importacoes.ImportacaoClassificacoes, Request.Files, ip, user);
+            return this.ImportaTiposOuClassificacoes(Importacoes.ImportacaoClassificacoes, Request.Files, ip, user);
         }
         #endregion
 
         #region importacao tipos, classificacoes
-        private dynamic Funcao(Importacoes obj, System.Collections.Generic.IEnumerable<HttpFile> ficheiros, string ip, string user)
+        private dynamic ImportaTiposOuClassificacoes(Importacoes importacao, System.Collections.Generic.IEnumerable<HttpFile> ficheiros, string ip, string user)
         {
             //verifica se ha algum ficheiro submetido
             if (ficheiros.Count() == 0)
@@ -162,12 +162,12 @@ namespace Correio.Api.Modules
                    .WithModel("Não indicou o ficheiro a importar.");
             }
 
-            var resultado = ImportService.Funcao(obj, ficheiros.First().Value, ip, user);
-            switch (obj)
+            var resultado = ImportService.ImportaTiposOuClassificacoes(importacao, ficheiros.First().Value, ip, user);
+            switch (importacao)
             {
                 case Importacoes.ImportacaoTipos:
-                    TiposModule importApi = new TiposModule();
-                    importApi.LimparCacheTipos();
+                    TiposModule tiposApi = new TiposModule();
+                    tiposApi.LimparCacheTipos();
                     break;
                 case Importacoes.ImportacaoClassificacoes:
                     ClassificacoesModule classificacoesApi = new ClassificacoesModule();
@@ -194,8 +194,8 @@ namespace Correio.Api.Modules
             }
 
             var resultado = ImportService.ImportaEntidades(Request.Files.First().Value, ip, user);
-            EntidadesModule importApi = new EntidadesModule();
-            importApi.LimparCacheEntidades();
+            EntidadesModule entidadesApi = new EntidadesModule();
+            entidadesApi.LimparCacheEntidades();
             return Negotiate
                 .WithStatusCode(HttpStatusCode.OK)
                 .WithModel(resultado.Message);

@@ -28,10 +28,10 @@ namespace Correio.Api.DataServices.Services
             }
         }
 
-        public static InfoFile SaveAnexo(int id, string nomeFicheiro, byte[] file)
+        public static InfoFile SaveAnexo(int idCorrespondencia, string nomeFicheiro, byte[] file)
         {
             var infoFile = new InfoFile();
-            infoFile.CorrespondenciaID = id;
+            infoFile.CorrespondenciaID = idCorrespondencia;
             infoFile.Guid = Guid.NewGuid().ToString();
             infoFile.OriginalName = nomeFicheiro;
             infoFile.CaminhoAbsoluto = Path.Combine(GetRootPath(), infoFile.FilePath);
@@ -172,19 +172,19 @@ namespace Correio.Api.DataServices.Services
             return anexos.GroupBy(g => g.CorrespondenciaID).ToDictionary(k => k.Key, v => v.AsEnumerable());
         }
 
-        internal static void AddAnexo(InfoFile iff)
+        internal static void AddAnexo(InfoFile anexo)
         {
             using (var db = DataConfig.dbFactory.OpenDbConnection())
             {
-                db.Insert(ConverterModelParaBD(iff));
+                db.Insert(ConverterModelParaBD(anexo));
             }
         }
 
-        internal static void UpdateAnexo(InfoFile iff)
+        internal static void UpdateAnexo(InfoFile anexo)
         {
             using (var db = DataConfig.dbFactory.OpenDbConnection())
             {
-                db.Update(ConverterModelParaBD(iff));
+                db.Update(ConverterModelParaBD(anexo));
             }
         }
 
@@ -250,9 +250,7 @@ namespace Correio.Api.DataServices.Services
 
             foreach (var obj in Objs)
             {
-                var infoFile = ConverterBDParaModel(obj);
-
-                lObjs.Add(infoFile);
+                lObjs.Add(ConverterBDParaModel(obj));
             }
 
             return lObjs;
@@ -285,9 +283,7 @@ namespace Correio.Api.DataServices.Services
 
             foreach (var obj in Objs)
             {
-                var ficheiro = ConverterModelParaBD(obj);
-
-                lObjs.Add(ficheiro);
+                lObjs.Add(ConverterModelParaBD(obj));
             }
 
             return lObjs;

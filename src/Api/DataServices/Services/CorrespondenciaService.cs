@@ -88,15 +88,15 @@ namespace Correio.Api.DataServices.Services
         {
             correspondencia.ID = AddCorrespondencia(correspondencia);
 
-            var collection = GetCorrespondenciaByID(correspondencia.ID);
+            var criada = GetCorrespondenciaByID(correspondencia.ID);
 
-            collection.Caminhos = correspondencia.Caminhos;
+            criada.Caminhos = correspondencia.Caminhos;
 
-            GuardaLogCorrespondenciaCriada(collection, ip, user);
+            GuardaLogCorrespondenciaCriada(criada, ip, user);
 
-            SaveAnexos(collection, doc, ip, user);
+            SaveAnexos(criada, doc, ip, user);
 
-            return collection;
+            return criada;
         }
 
         public static Correspondencia Update(Correspondencia correspondencia, InfoFile doc, string ip, string user)
@@ -342,11 +342,11 @@ namespace Correio.Api.DataServices.Services
         {
             using (var db = DataConfig.dbFactory.OpenDbConnection())
             {
-                var b = db.FirstOrDefault<CorrespondenciaDB>(x => x.Id == ID);
+                var registo = db.FirstOrDefault<CorrespondenciaDB>(x => x.Id == ID);
 
-                if (b == null) return null;
+                if (registo == null) return null;
 
-               return ConverterBDParaModel(new[] { b}).FirstOrDefault();
+               return ConverterBDParaModel(new[] { registo}).FirstOrDefault();
             }
         }
         public static IEnumerable<Correspondencia> GetEntradasAguardarResposta()
@@ -366,11 +366,11 @@ namespace Correio.Api.DataServices.Services
             }
 
             var entradasAguardarRespostaSemRespostaAssociada = new List<CorrespondenciaDB>();
-            foreach (var i in entradas)
+            foreach (var entrada in entradas)
             {
-                if (!saidasAguardarRespostaComRespostaAssociada.Any(x => x.Resposta == i.Numero && x.RespostaDataSaida == i.AnoCivil.ToString()))
+                if (!saidasAguardarRespostaComRespostaAssociada.Any(x => x.Resposta == entrada.Numero && x.RespostaDataSaida == entrada.AnoCivil.ToString()))
                 {
-                    entradasAguardarRespostaSemRespostaAssociada.Add(i);
+                    entradasAguardarRespostaSemRespostaAssociada.Add(entrada);
                 }
             }
 
@@ -393,11 +393,11 @@ namespace Correio.Api.DataServices.Services
             }
 
             var saidasAguardarRespostaSemRespostaAssociada = new List<CorrespondenciaDB>();
-            foreach (var i in saidas)
+            foreach (var saida in saidas)
             {
-                if (!entradasAguardarRespostaComRespostaAssociada.Any(x => x.RespostaNumeroSaida == i.Numero && x.RespostaDataSaida == i.AnoCivil.ToString()))
+                if (!entradasAguardarRespostaComRespostaAssociada.Any(x => x.RespostaNumeroSaida == saida.Numero && x.RespostaDataSaida == saida.AnoCivil.ToString()))
                 {
-                    saidasAguardarRespostaSemRespostaAssociada.Add(i);
+                    saidasAguardarRespostaSemRespostaAssociada.Add(saida);
                 }
             }
 
@@ -568,7 +568,7 @@ namespace Correio.Api.DataServices.Services
 
             if (Ficheiros == null) Ficheiros = new List<InfoFile>();
 
-            var corr = new Correspondencia
+            return new Correspondencia
             {
                 Aguardaresposta = Obj.AguardaResposta,
                 Assunto = Obj.Assunto,
@@ -600,8 +600,6 @@ namespace Correio.Api.DataServices.Services
                 OficioID = Oficio,
                 Tratamento = Obj.Tratamento
             };
-
-            return corr;
         }
         private static IEnumerable<Correspondencia> ConverterBDParaModel(IEnumerable<CorrespondenciaDB> Objs)
         {
@@ -657,7 +655,7 @@ namespace Correio.Api.DataServices.Services
         {
             if (Obj == null) return null;
 
-            var corr = new CorrespondenciaDB
+            return new CorrespondenciaDB
                        {
                            Id = Obj.ID,
                            AguardaResposta = Obj.Aguardaresposta,
@@ -688,7 +686,6 @@ namespace Correio.Api.DataServices.Services
                            OficioID = Obj.OficioID != null ? Obj.OficioID.ID : 0,
                            Tratamento = Obj.Tratamento
                        };
-            return corr;
         }
         private static IEnumerable<CorrespondenciaDB> ConverterModelParaBD(IEnumerable<Correspondencia> Objs)
         {

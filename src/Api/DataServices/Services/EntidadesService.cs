@@ -20,8 +20,8 @@ namespace Correio.Api.DataServices.Services
         public static Entidade Update(Entidade entidade, string ip, string user)
         {
             //carrega anterior
-            Entidade eTmp = GetEntidade(entidade.ID);
-            if (eTmp == null)
+            Entidade entidadeAnterior = GetEntidade(entidade.ID);
+            if (entidadeAnterior == null)
             {
                 throw new CorreioAppException(HttpStatusCode.NotFound, "Entidade inexistente!");
             }
@@ -29,12 +29,12 @@ namespace Correio.Api.DataServices.Services
             {
                 //obter os responsáveis
                 var listaResponsaveis = ResponsaveisService.GetResponsaveisDaEntidade(entidade.ID).ToList();
-                eTmp.Responsaveis = listaResponsaveis.Count() == 0 ? eTmp.Responsaveis : listaResponsaveis;
-                GuardaLogEntidadeAlterada(eTmp, entidade, ip, user);
+                entidadeAnterior.Responsaveis = listaResponsaveis.Count() == 0 ? entidadeAnterior.Responsaveis : listaResponsaveis;
+                GuardaLogEntidadeAlterada(entidadeAnterior, entidade, ip, user);
             }
             else
             {
-                GuardaLogEntidadeApagada(eTmp, ip, user);
+                GuardaLogEntidadeApagada(entidadeAnterior, ip, user);
             }
             //altera em definitivo
             UpdateEntidade(entidade);
@@ -59,13 +59,11 @@ namespace Correio.Api.DataServices.Services
         }
         public static bool ExisteEntidadeComMesmaDesignacao(string designacao)
         {
-            var dbEntidades = GetEntidadesByDesignacao_BD(designacao, 0);
-            return dbEntidades.Any();
+            return GetEntidadesByDesignacao_BD(designacao, 0).Any();
         }
         public static bool ExisteEntidadeComMesmaDesignacao(string designacao, int idIgnorar)
         {
-            var dbEntidades = GetEntidadesByDesignacao_BD(designacao, idIgnorar);
-            return dbEntidades.Any();
+            return GetEntidadesByDesignacao_BD(designacao, idIgnorar).Any();
         }
         private static IEnumerable<Correio.ApiDal.Entidade> GetEntidadesByDesignacao_BD(string designacao, int idIgnorar)
         {
@@ -111,21 +109,11 @@ namespace Correio.Api.DataServices.Services
             //quando se cria uma nova entidade criar à cabeça com ID = 0 se não o seguinte codigo no MsSql dá erro.  SET IDENTITY_INSERT [dbo].[Entidade] ON
 
             e.ID = 0;
-            int retorno;
             using (var conn = DataConfig.dbFactory.OpenDbConnection())
             {
-                try
-                {
-                    conn.Insert<Correio.ApiDal.Entidade>(ConverterModelParaBD(e));
-                    retorno = (int)conn.GetLastInsertId();
-                }
-                catch
-                {
-                    throw;
-                }
-
+                conn.Insert<Correio.ApiDal.Entidade>(ConverterModelParaBD(e));
+                return (int)conn.GetLastInsertId();
             }
-            return retorno;
         }
         
         public static bool CanDelete(int id)

@@ -36,7 +36,7 @@ namespace Correio.Api.DataServices.Services
                 return ValidationResult.NotValidResult("Não indicou o ficheiro a importar.");
             }
 
-            var FilhoDeExcel = Correspondencia.FieldsHeader();
+            var CabecalhoEsperado = Correspondencia.FieldsHeader();
 
             IExcelDataReader reader;
 
@@ -62,7 +62,7 @@ namespace Correio.Api.DataServices.Services
                 var SheetActiva = reader.AsDataSet().Tables[0];
 
 
-                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], FilhoDeExcel);
+                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], CabecalhoEsperado);
 
                 if (mensagem != null)
                 {
@@ -264,9 +264,9 @@ namespace Correio.Api.DataServices.Services
                                 ClassificacaoID = ClassificacaoExistente,
                                 EntidadeID = EntidadeExistente,
                                 TipoID = TipoExistente,
-                                Importante = (row[9].ToString().ToUpper() == "SIM" ? 1 : 0) == 1 ? true : false,
-                                Aguardaresposta = (row[10].ToString().ToUpper() == "SIM" ? 1 : 0) == 1 ? true : false,
-                                Confidencial = (row[11].ToString().ToUpper() == "SIM" ? 1 : 0) == 1 ? true : false,
+                                Importante = row[9].ToString().ToUpper() == "SIM",
+                                Aguardaresposta = row[10].ToString().ToUpper() == "SIM",
+                                Confidencial = row[11].ToString().ToUpper() == "SIM",
                                 AnoCivil = Int32.Parse(row[12].ToString()),
                                 Apagado = false,
                                 Resposta = row[13].ToString(),
@@ -320,7 +320,7 @@ namespace Correio.Api.DataServices.Services
                 return ValidationResult.NotValidResult("Não indicou o ficheiro a importar.");
             }
 
-            var HeadearDoTipo = Entidade.FieldsHeader();
+            var CabecalhoEntidade = Entidade.FieldsHeader();
             string mensagem = null;
 
 
@@ -345,11 +345,11 @@ namespace Correio.Api.DataServices.Services
                 var SheetActiva = reader.AsDataSet().Tables[0];
 
                 SheetActiva.AcceptChanges();
-                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], HeadearDoTipo);
+                mensagem = ValidaColunasFicheiro(SheetActiva.Rows[1], CabecalhoEntidade);
                 if (mensagem != null)
                     return ValidationResult.NotValidResult(mensagem);
 
-                int totalResponsaveis = (SheetActiva.Rows[1].Table.Columns.Count - HeadearDoTipo.Count()) / 2;
+                int totalResponsaveis = (SheetActiva.Rows[1].Table.Columns.Count - CabecalhoEntidade.Count()) / 2;
                 for (int i = 2; i < SheetActiva.Rows.Count; i++)
                 {
                     var row = SheetActiva.Rows[i];
@@ -363,15 +363,15 @@ namespace Correio.Api.DataServices.Services
 
                         if (row[2] != DBNull.Value)
                         {
-                            var valo = row[2].ToString();
-                            if (valo.Length != 8)
+                            var codigoPostal = row[2].ToString();
+                            if (codigoPostal.Length != 8)
                             {
                                 mensagem += "linha " + (i + 1) + ": Código Postal com formato inválido.\r\n";
                                 continue;
                             }
-                            var letra = valo.Substring(4, 1);
-                            var cp4 = valo.Substring(0, 4);
-                            var cp3 = valo.Substring(5, 3);
+                            var letra = codigoPostal.Substring(4, 1);
+                            var cp4 = codigoPostal.Substring(0, 4);
+                            var cp3 = codigoPostal.Substring(5, 3);
 
                             int t;
                             if (!int.TryParse(cp4, out t) || letra != "-" || !int.TryParse(cp3, out t))
@@ -388,18 +388,18 @@ namespace Correio.Api.DataServices.Services
 
 
 
-                        var l = new List<Responsavel>();
-                        int totalDasLinhasFixas = HeadearDoTipo.Count();
+                        var responsaveis = new List<Responsavel>();
+                        int colunaResponsavel = CabecalhoEntidade.Count();
                         for (int k = 0; k < totalResponsaveis; k++)
                         {
-                            if (row[totalDasLinhasFixas] != DBNull.Value)
+                            if (row[colunaResponsavel] != DBNull.Value)
                             {
                                 
-                                string  NomeResponsaveal = row[totalDasLinhasFixas].ToString();
-                                string ObsResponsaveal = row[totalDasLinhasFixas + 1].ToString();
-                                l.Add(new Responsavel { Nome = NomeResponsaveal, Observacao = ObsResponsaveal });
+                                string  NomeResponsaveal = row[colunaResponsavel].ToString();
+                                string ObsResponsaveal = row[colunaResponsavel + 1].ToString();
+                                responsaveis.Add(new Responsavel { Nome = NomeResponsaveal, Observacao = ObsResponsaveal });
                             }
-                            totalDasLinhasFixas = totalDasLinhasFixas + 2;
+                            colunaResponsavel = colunaResponsavel + 2;
                         }
 
 
@@ -416,7 +416,7 @@ namespace Correio.Api.DataServices.Services
                         if(EntidadeExistente != null)
                         {
                             
-                            mensagem = ValidacaoObjetosExistentesEmSistema(EntidadeExistente, row, mensagem, i, l);
+                            mensagem = ValidacaoObjetosExistentesEmSistema(EntidadeExistente, row, mensagem, i, responsaveis);
                             continue;
                         }
 
@@ -448,9 +448,9 @@ namespace Correio.Api.DataServices.Services
                             return ValidationResult.NotValidResult(mensagem + "Verifique as regras de importação e verifique se cumpre todos os requisitos.");
                         }
 
-                        foreach(var tmp in l)
+                        foreach(var responsavel in responsaveis)
                         {
-                            AdicionaResponsaveis(ID_Entidade, tmp.Nome, tmp.Observacao, ObjEntidadeInserir);
+                            AdicionaResponsaveis(ID_Entidade, responsavel.Nome, responsavel.Observacao, ObjEntidadeInserir);
                         }
 
                         GuardaLogImportacaoEntidade(ObjEntidadeInserir, ip, user);
@@ -493,16 +493,16 @@ namespace Correio.Api.DataServices.Services
 
         public static ValidationResult ImportaTipos(Stream stream, string ip, string user)
         {
-           return Funcao(Importacoes.ImportacaoTipos, stream, ip, user);
+           return ImportaTiposOuClassificacoes(Importacoes.ImportacaoTipos, stream, ip, user);
         }
 
         public static ValidationResult ImportaClassificacoes(Stream stream, string ip, string user)
         {
-            return Funcao(Importacoes.ImportacaoClassificacoes, stream, ip, user);
+            return ImportaTiposOuClassificacoes(Importacoes.ImportacaoClassificacoes, stream, ip, user);
         }
 
 
-        internal static ValidationResult Funcao(Importacoes obj, Stream stream, string ip, string user)
+        internal static ValidationResult ImportaTiposOuClassificacoes(Importacoes importacao, Stream stream, string ip, string user)
         {
 
             string Recurso = "";
@@ -511,7 +511,7 @@ namespace Correio.Api.DataServices.Services
             var TiposExistentes = new List<Tipo>();
             var ClassificacaoesExistentes = new List<Classificacao>();
 
-            switch (obj)
+            switch (importacao)
             {
                 case Importacoes.ImportacaoTipos:
                     Recurso = "Tipo";
@@ -553,9 +553,9 @@ namespace Correio.Api.DataServices.Services
                     var row = SheetActiva.Rows[i];
                     
 
-                    int Resultado = obj == Importacoes.ImportacaoTipos ? VerificaExistenciaTipo(SheetActiva, i, row, TiposExistentes) : VerificaExistenciaClassificacao(SheetActiva, i, row, ClassificacaoesExistentes);
+                    int Resultado = importacao == Importacoes.ImportacaoTipos ? VerificaExistenciaTipo(SheetActiva, i, row, TiposExistentes) : VerificaExistenciaClassificacao(SheetActiva, i, row, ClassificacaoesExistentes);
 
-                    string tipoformatado = obj == Importacoes.ImportacaoTipos ? "inativo" : "inativa";
+                    string tipoformatado = importacao == Importacoes.ImportacaoTipos ? "inativo" : "inativa";
                     if (Resultado == 1)
                     {
                         mensagem += "linha " + (i + 1) + ": " + Recurso + " " + row[0] + " já existe.\r\n";
@@ -570,13 +570,13 @@ namespace Correio.Api.DataServices.Services
                     if ((row[0] == DBNull.Value ? "" : row[0].ToString()) == "")
                         continue;
 
-                    if (!CriaObjeto(obj, row, ip, user).IsValid)
+                    if (!CriaObjeto(importacao, row, ip, user).IsValid)
                     {
                         mensagem += "linha " + (i + 1) + ": Problema ao criar " + Recurso + " " + row[0] + ".\r\n";
                         continue;
                     }
 
-                    switch (obj)
+                    switch (importacao)
                     {
                         case Importacoes.ImportacaoTipos:
                             TiposExistentes.Add(new Tipo { Designacao = row[0].ToString() });
@@ -640,11 +640,11 @@ namespace Correio.Api.DataServices.Services
             return 0;
         }
 
-        private static ValidationResult CriaObjeto(Importacoes obj, DataRow item, string ip, string user)
+        private static ValidationResult CriaObjeto(Importacoes importacao, DataRow item, string ip, string user)
         {
             try
             {
-                if (obj == Importacoes.ImportacaoClassificacoes)
+                if (importacao == Importacoes.ImportacaoClassificacoes)
                 {
                     var classificacao = new Classificacao { Designacao = item[0].ToString() };
                     ClassificacoesService.AddClassificacao(classificacao);
@@ -652,7 +652,7 @@ namespace Correio.Api.DataServices.Services
 
 
                 }
-                if (obj == Importacoes.ImportacaoTipos)
+                if (importacao == Importacoes.ImportacaoTipos)
                 {
                     var tipo = new Tipo { Designacao = item[0].ToString() };
                     TiposService.AddTipo(tipo);
@@ -671,7 +671,7 @@ namespace Correio.Api.DataServices.Services
             string mensagem = null;
             for (int i = 0; i < CabecalhoEsperado.Count(); i++)
             {
-                if (LinhaNomesColunas.ItemArray[i].ToString() != CabecalhoEsperado[i].ToString())
+                if (LinhaNomesColunas.ItemArray[i].ToString() != CabecalhoEsperado[i])
                 {
                     mensagem = "A ordem das colunas ou nome das colunas encontra-se errada. Por favor utilize o ficheiro fornecido pelo software para importação.";
                     break;
@@ -710,10 +710,10 @@ namespace Correio.Api.DataServices.Services
                 {
                     Mensagem += " EntidadeInativa: " + item[0].ToString(); 
 
-                    foreach (var tmp in ResponsaveisAssociados)
+                    foreach (var responsavel in ResponsaveisAssociados)
                     {
-                        Mensagem += ";NomeResponsavel: " + tmp.Nome;
-                        Mensagem += ";Obs.Responsavel: " + tmp.Observacao;
+                        Mensagem += ";NomeResponsavel: " + responsavel.Nome;
+                        Mensagem += ";Obs.Responsavel: " + responsavel.Observacao;
                     }
 
                     Mensagem += ";Morada: " + item[1].ToString();
@@ -754,19 +754,19 @@ namespace Correio.Api.DataServices.Services
                 {
                     foreach (var rsp in EI.Responsaveis)
                     {
-                        var RespostaI = ES.Responsaveis.FirstOrDefault(
+                        var ResponsavelExistente = ES.Responsaveis.FirstOrDefault(
                             x => x.Nome.ToLower().Replace(" ", "") == rsp.Nome.ToLower().Replace(" ", "") &&
                                  x.Observacao.ToLower().Replace(" ", "") == rsp.Observacao.ToLower().Replace(" ", ""));
 
                        
                         
-                        if (RespostaI == null || RespostaI.ID == 0)
+                        if (ResponsavelExistente == null || ResponsavelExistente.ID == 0)
                         {
                             return false;
                         }
 
-                        rsp.ID = RespostaI.ID;
-                        rsp.IDentidade = RespostaI.IDentidade;
+                        rsp.ID = ResponsavelExistente.ID;
+                        rsp.IDentidade = ResponsavelExistente.IDentidade;
 
                     }
                 }
@@ -779,10 +779,10 @@ namespace Correio.Api.DataServices.Services
 
                 if (ES.Responsaveis != null)
                 {
-                    foreach (var tmp in EI.Responsaveis)
+                    foreach (var responsavel in EI.Responsaveis)
                     {
-                        tmp.Apagado = false;
-                        ResponsaveisService.UpdateResponsavel(tmp);
+                        responsavel.Apagado = false;
+                        ResponsaveisService.UpdateResponsavel(responsavel);
                     }
                 }
 

@@ -18,7 +18,7 @@ namespace Correio.Api.DataServices.Services
             var allLogs = GetLogs().Where(x => x.Id != 0);
             foreach (var item in allLogs)
             {
-                ILogs logs = DevolveTipoObjeto(item);
+                ILogs log = DevolveTipoObjeto(item);
                 LogsLista.Add(new Models.Logs
                 {
                     CreatedBy = item.CreatedBy,
@@ -26,8 +26,8 @@ namespace Correio.Api.DataServices.Services
                     Descricao = item.Descricao,
                     IP = item.IP,
                     ID = item.Id,
-                    PrettyPrint = logs.PrettyPrint(),
-                    Accao = logs.Accao
+                    PrettyPrint = log.PrettyPrint(),
+                    Accao = log.Accao
                 });
             }
 
@@ -40,11 +40,10 @@ namespace Correio.Api.DataServices.Services
         /// <returns></returns>
         public static IEnumerable<string> GetCategoriasLogs()
         {
-            var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies()
+            return AppDomain.CurrentDomain.GetAssemblies()
                     .SelectMany(assembly => assembly.GetTypes(), (assembly, t) => new { assembly, t })
                     .Where(b => b.t.GetInterfaces().Contains(typeof(ILogs)) && b.t.GetConstructor(Type.EmptyTypes) != null)
                     .Select(b => (Activator.CreateInstance(b.t) as ILogs).Accao);
-            return loadedAssemblies;
         }
 
         private static ILogs DevolveTipoObjeto(Correio.ApiDal.Logs item)

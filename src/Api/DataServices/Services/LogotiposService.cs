@@ -7,11 +7,11 @@ namespace Correio.Api.DataServices.Services
 {
     public class LogotiposService
     {
-        internal static void Save(Correio.ApiDal.Logotipos l)
+        internal static void Save(Correio.ApiDal.Logotipos logotipos)
         {
             using (IDbConnection db = DataConfig.dbFactory.OpenDbConnection())
             {
-                db.Save(l);
+                db.Save(logotipos);
             }
         }
 
