@@ -12,8 +12,7 @@ namespace Correio.Api.DataServices
     {
         public static void RunUpdates()
         {
-            var up = new BDsupdater(1);
-            up.Run();
+            new BDsupdater(1).Run();
         }
 
         public static void CheckIfAnonimizaBaseDados(string url)
@@ -31,9 +30,9 @@ namespace Correio.Api.DataServices
         {
             if (!url.Contains("/localhost") && !url.Contains("/demo.school.example/"))
                 return;
-            var x = new Anonimizacao.AnonimizadorBDs(new[] { BdItem.Correio, BdItem.Escola });
-            x.UpdateScripts();
-            x.Run(false);
+            var anonimizador = new Anonimizacao.AnonimizadorBDs(new[] { BdItem.Correio, BdItem.Escola });
+            anonimizador.UpdateScripts();
+            anonimizador.Run(false);
         }
 
         public static string GetBaseURL()

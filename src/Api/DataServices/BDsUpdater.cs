@@ -25,7 +25,7 @@ namespace Correio.Api.DataServices
         {
             Erro = "";
 
-            //1- corre todas as actualizações
+            // corre todas as actualizações
             var iType = typeof(IUpdateBD);
             var types = Assembly.GetAssembly(iType).GetTypes().Where(x => iType.IsAssignableFrom(x) && !x.IsInterface).ToList();
 
@@ -59,7 +59,7 @@ namespace Correio.Api.DataServices
         internal string DaVersaoBaseDados()
         {
             string sversaoBD;
-            //2 - colocar muito cuidado com este query pois logo concatenado com nao muito a frente, e necessario por ordem decrescente versaoescola
+            // colocar muito cuidado com este query pois logo concatenado com nao muito a frente, e necessario por ordem decrescente versaoescola
             using (IDbConnection db = DataConfig.dbFactory.OpenDbConnection())
             {
                 sversaoBD = db.Query<string>(@"SELECT VersaoBD

@@ -26,8 +26,8 @@ namespace Correio.Api.DataServices
 
                 while (Reader.Read())
                 {
-                    int tempColumn = Reader.GetOrdinal("COLUMN_NAME");
-                    sqlColumns.Add(Reader.GetString(tempColumn));
+                    int columnNameOrdinal = Reader.GetOrdinal("COLUMN_NAME");
+                    sqlColumns.Add(Reader.GetString(columnNameOrdinal));
                 }
                 Reader.Close();
             }
@@ -63,18 +63,18 @@ namespace Correio.Api.DataServices
             db.AddColumn(typeof(T), fd);
         }
 
-        internal static void DropColumnIfExists<T>(this IDbConnection db, string fd)
+        internal static void DropColumnIfExists<T>(this IDbConnection db, string columnName)
         {
             var tableName = ModelDefinition<T>.Definition.ModelName;
-            if (!TableHasColumn(db, tableName, fd))
+            if (!TableHasColumn(db, tableName, columnName))
                 return;
-            db.DropColumn(typeof(T), fd);
+            db.DropColumn(typeof(T), columnName);
         }
 
-        internal static bool ColumnExists<T>(this IDbConnection db, string fd)
+        internal static bool ColumnExists<T>(this IDbConnection db, string columnName)
         {
             var tableName = ModelDefinition<T>.Definition.ModelName;
-            return TableHasColumn(db, tableName, fd);
+            return TableHasColumn(db, tableName, columnName);
         }
 
         internal static void UpdateTableColumnDefinition<T>(this IDbConnection db, params Expression<Func<T, object>>[] fields) where T : new()
@@ -88,14 +88,12 @@ namespace Correio.Api.DataServices
 
             foreach (var expressionField in fields)
             {
-                var fieldName = "";
                 var memberExpr = (MemberExpression)(expressionField.Body is UnaryExpression conversao ? conversao.Operand : expressionField.Body);
                 // caso já existam propriedades ignoradas, o nome da coluna pode ser diferente da propriedade
                 // pelo que deve ser tratado
-                fieldName = memberExpr.Member != null ? memberExpr.Member.Name : "";
+                var fieldName = memberExpr.Member != null ? memberExpr.Member.Name : "";
 
-                FieldDefinition fd = null;
-                fd = modelDef.IgnoredFieldDefinitions.FirstOrDefault(x => x.Name == fieldName);
+                var fd = modelDef.IgnoredFieldDefinitions.FirstOrDefault(x => x.Name == fieldName);
 
                 if (fd == null)
                     fd = modelDef.GetFieldDefinition<T>(expressionField);

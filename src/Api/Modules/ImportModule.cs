@@ -22,7 +22,7 @@ namespace Correio.Api.Modules
 
             Get[rootPath + templatePath + correspondencia] = _ =>
             {
-                byte[] fileContents = DataServices.Utils.TemplateImportacao().ToArray();
+                byte[] fileContents = DataServices.Utils.TemplateImportacao();
                 string fileName = "file.xls";
                 var file = new BufferedStream(new MemoryStream(fileContents));
                 return new StreamResponse(() => file, MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
@@ -30,7 +30,7 @@ namespace Correio.Api.Modules
 
             Get[rootPath + templatePath + tipos] = _ =>
             {
-                byte[] fileContents = DataServices.Utils.TemplateImportacaoTipos().ToArray();
+                byte[] fileContents = DataServices.Utils.TemplateImportacaoTipos();
                 string fileName = "file.xls";
                 var file = new BufferedStream(new MemoryStream(fileContents));
                 return new StreamResponse(() => file, MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
@@ -38,7 +38,7 @@ namespace Correio.Api.Modules
 
             Get[rootPath + templatePath + classificacoes] = _ =>
             {
-                byte[] fileContents = DataServices.Utils.TemplateImportacaoClassificacoes().ToArray();
+                byte[] fileContents = DataServices.Utils.TemplateImportacaoClassificacoes();
                 string fileName = "file.xls";
                 var file = new BufferedStream(new MemoryStream(fileContents));
                 return new StreamResponse(() => file, MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
@@ -46,7 +46,7 @@ namespace Correio.Api.Modules
 
             Get[rootPath + templatePath + entidades] = _ =>
             {
-                byte[] fileContents = DataServices.Utils.TemplateImportacaoEntidades().ToArray();
+                byte[] fileContents = DataServices.Utils.TemplateImportacaoEntidades();
                 string fileName = "file.xls";
                 var file = new BufferedStream(new MemoryStream(fileContents));
                 return new StreamResponse(() => file, MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);

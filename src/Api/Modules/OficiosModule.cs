@@ -51,14 +51,13 @@ namespace Correio.Api.Modules
             }
 
             // Retorna o status 200, conforme solicitado
-            return Negotiate.WithStatusCode(200).WithModel(cacheOficios);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK).WithModel(cacheOficios);
         }
 
         private Oficios GetOficio(int id)
         {
             // Busca só um Oficio do banco de dados
-            Oficios oficio;
-            oficio = OficiosService.GetOficio(id);
+            var oficio = OficiosService.GetOficio(id);
 
             // Verifica se o Oficio veio do banco de dados
             if (oficio == null)
@@ -85,7 +84,7 @@ namespace Correio.Api.Modules
             LimparCacheOficios();
 
             // Retorna o status 200, conforme solicitado
-            return Negotiate.WithStatusCode(200);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         private dynamic PutOficio(string ip, string user)
@@ -97,7 +96,7 @@ namespace Correio.Api.Modules
             LimparCacheOficios();
 
             // Retorna o status 200, conforme solicitado
-            return Negotiate.WithStatusCode(200);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         private dynamic DeleteOficio(int id, string ip, string user)
@@ -112,7 +111,7 @@ namespace Correio.Api.Modules
             LimparCacheOficios();
 
             // Retorna o status 200, conforme solicitado
-            return Negotiate.WithStatusCode(200);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         private void LimparCacheOficios()

@@ -57,8 +57,8 @@ namespace Correio.Api.Modules
 
         private object PostResponsaveis(string ip, string user)
         {
-            var b = this.Bind<Responsavel>();
-            ResponsaveisService.Create(b, ip, user);
+            var responsavel = this.Bind<Responsavel>();
+            ResponsaveisService.Create(responsavel, ip, user);
             LimparCacheResponsaveis();
             return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
@@ -72,8 +72,8 @@ namespace Correio.Api.Modules
 
         private object PutResponsavel(string ip, string user)
         {
-            var b = this.Bind<Responsavel>();
-            ResponsaveisService.Update(b, ip, user);
+            var responsavel = this.Bind<Responsavel>();
+            ResponsaveisService.Update(responsavel, ip, user);
             LimparCacheResponsaveis();
             return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }

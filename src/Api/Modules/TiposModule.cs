@@ -11,11 +11,9 @@ using System.Web;
 
 namespace Correio.Api.Modules
 {
-    using NancyPath = System.String;
-
     public class TiposModule : SecureNancyModule
     {
-        private const NancyPath rootPath = "api/tipos";
+        private const string rootPath = "api/tipos";
         public TiposModule()
         {
             Get[rootPath] = _ => GetTipos();
@@ -37,7 +35,7 @@ namespace Correio.Api.Modules
             if (tipos.Count() != 0)
                 HttpContext.Current.Cache.Insert("tipos", tipos);
 
-            return Negotiate.WithStatusCode(200).WithModel(tipos);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK).WithModel(tipos);
         }
 
         Tipo GetTipo(int id)
@@ -59,14 +57,14 @@ namespace Correio.Api.Modules
         {
             TiposService.Create(this.Bind<Tipo>(), ip, user);
             LimparCacheTipos();
-            return Negotiate.WithStatusCode(200);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         object PutTipo(int id, string ip, string user)
         {
             TiposService.Update(this.Bind<Tipo>(), ip, user);
             LimparCacheTipos();
-            return Negotiate.WithStatusCode(200);
+            return Negotiate.WithStatusCode(HttpStatusCode.OK);
         }
 
         internal void LimparCacheTipos()

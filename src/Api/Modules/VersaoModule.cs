@@ -51,7 +51,7 @@ namespace Correio.Api.Modules
             if (baseType == null)
                 return "";
 
-            return VersionPrettyPrint(baseType.Assembly.GetName().Version); ;
+            return VersionPrettyPrint(baseType.Assembly.GetName().Version);
         }
 
         private string VersionPrettyPrint(Version VersionInfo)

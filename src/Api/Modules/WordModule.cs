@@ -53,7 +53,7 @@ namespace Correio.Api.Modules
         {
             Regex r = new Regex("^multipart/form-data;\\s*boundary=(.*)$", RegexOptions.IgnoreCase);
 
-            Stream bodyParameter = null;
+            Stream conteudoFicheiro = null;
             string fileName = "";
             if (r.IsMatch(req.Headers.ContentType))
             {
@@ -67,7 +67,7 @@ namespace Correio.Api.Modules
                 if (httpFile == null)
                     return null;
 
-                bodyParameter = httpFile.Value;
+                conteudoFicheiro = httpFile.Value;
                 fileName = httpFile.Filename;
             }
             else
@@ -76,7 +76,7 @@ namespace Correio.Api.Modules
             return new MyFile
             {
                 Nome = fileName,
-                Conteudo = ReadFully(bodyParameter)
+                Conteudo = ReadFully(conteudoFicheiro)
             };
         }
 

@@ -10,18 +10,15 @@ namespace Correio.Api.DataServices.Anonimizacao
         internal static string LoadEmbeddedText(string resourceName, Encoding resourceEncoding)
         {
             var PROJECT_NAMESPACE = "Correio.Api.DataServices.Anonimizacao.Scripts.";
-            string result;
 
             using (Stream stream = Assembly.GetCallingAssembly().GetManifestResourceStream(PROJECT_NAMESPACE + resourceName))
             {
                 if (stream == null) return "";
                 using (StreamReader sr = new StreamReader(stream, resourceEncoding))
                 {
-                    result = sr.ReadToEnd();
+                    return sr.ReadToEnd();
                 }
             }
-
-            return result;
         }
     }
 }
